@@ -96,6 +96,13 @@ namespace DaltaNex
 
         protected override Vector3 CaptureAnchorOffset { get { return Vector3.down; } }
 
+        // Boxy's states over the base brain's numbers. Flee is named but never entered.
+        enum E
+        {
+            Patrol = Search, Investigate = Chase, Retreat = CreatureBrain.Retreat, Attack = CreatureBrain.Attack,
+            JumpAttack = Special, Grab = Reach, Grabbed = Capture, Flee = 11
+        }
+
         // The grab: the arm window is opened and closed by the animation.
         public override void Update()
         {

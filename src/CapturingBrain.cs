@@ -265,8 +265,7 @@ namespace DaltaNex
                     0f, 0.99f);
                 if (Plugin.ProfileAI)
                     Plugin.Log.LogInfo(FormattableString.Invariant(
-                        $"{CaptureLogName} #{NetworkObjectId} pose de capture rattrapee " +
-                        $"phase={normalized:F3} (hote={syncedCapturePhase:F3} + {elapsed:F3} s)"));
+                        $"{CaptureLogName} #{NetworkObjectId} pose de capture rattrapee phase={normalized:F3} (hote={syncedCapturePhase:F3} + {elapsed:F3} s)"));
             }
             else if (captureClipStartMs.Value != NoCaptureClipTime &&
                      captureStateDurationMs.Value > 0)

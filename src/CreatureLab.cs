@@ -149,9 +149,9 @@ namespace DaltaNex
         {
             float now = Time.time;
             GameNetcodeStuff.PlayerControllerB target = brain.Seen;
-            // && binds tighter than ||: this runs in S_APPROACH, or in S_TO_NODE only while
+            // && binds tighter than ||: this runs in StObserve, or in StChase only while
             // IsApproaching.
-            if (!(brain.CurState == RuinedBrain.S_APPROACH || brain.CurState == RuinedBrain.S_TO_NODE && brain.IsApproaching)
+            if (!(brain.CurState == RuinedBrain.StObserve || brain.CurState == RuinedBrain.StChase && brain.IsApproaching)
                 || !target || now < nextRoar || now < nextCheck) return false;
             // Scans at most every 2 s even when no ally is alerted.
             nextCheck = now + 2f;
@@ -168,7 +168,7 @@ namespace DaltaNex
                     RuinedBrain other = all[k];
                     // Allies must be at home, retreated fewer than 3 times, and within 3 m in
                     // height.
-                    if (!other || other == brain || !other.Alive || other.CurState != RuinedBrain.S_AT_HOME
+                    if (!other || other == brain || !other.Alive || other.CurState != RuinedBrain.StSearch
                         || other.Retreats >= 3 || !other.NavReady
                         || Mathf.Abs(other.transform.position.y - brain.transform.position.y) > 3f) continue;
                     bool already = false;
@@ -286,7 +286,7 @@ namespace DaltaNex
             {
                 case Idle:
                 {
-                    if (brain.CurState != RuinedBrain.S_AT_HOME || !brain.Seen || now < nextAmbush
+                    if (brain.CurState != RuinedBrain.StSearch || !brain.Seen || now < nextAmbush
                         || now < nextScan || brain.Retreats >= 3 || !brain.NavReady) return false;
                     nextScan = now + 1.5f;
                     if (PickNode(brain, brain.Seen))
@@ -301,13 +301,13 @@ namespace DaltaNex
                 }
                 case Travel:
                 {
-                    if (brain.CurState != RuinedBrain.S_AT_HOME || brain.Stalled
+                    if (brain.CurState != RuinedBrain.StSearch || brain.Stalled
                         || now - phaseSince > brain.CraftyTravelMax || !brain.NavReady) { End(brain, "trajet"); return false; }
                     if (Flat(node, brain.transform.position) <= 1.5f)
                     {
-                        // Switching to S_APPROACH lets Wait notice any later state change as an
+                        // Switching to StObserve lets Wait notice any later state change as an
                         // interruption.
-                        brain.Stop(); brain.ToState(RuinedBrain.S_APPROACH); phase = Wait; phaseSince = now;
+                        brain.Stop(); brain.ToState(RuinedBrain.StObserve); phase = Wait; phaseSince = now;
                         return true;
                     }
                     brain.MoveTo(node, brain.ChaseSpeedNow);
@@ -315,11 +315,11 @@ namespace DaltaNex
                 }
                 case Wait:
                 {
-                    if (brain.CurState != RuinedBrain.S_APPROACH || !brain.NavReady) { End(brain, "interrompue"); return false; }
+                    if (brain.CurState != RuinedBrain.StObserve || !brain.NavReady) { End(brain, "interrompue"); return false; }
                     brain.Stop();
                     float d; GameNetcodeStuff.PlayerControllerB closest = brain.Nearest(out d);
                     // Waited too long or no player left: go home and start the cooldown.
-                    if (now - phaseSince > brain.CraftyWaitMax || !closest) { brain.ToState(RuinedBrain.S_AT_HOME); End(brain, "attente"); return true; }
+                    if (now - phaseSince > brain.CraftyWaitMax || !closest) { brain.ToState(RuinedBrain.StSearch); End(brain, "attente"); return true; }
                     if (d <= 8f) brain.LookAt(closest);
                     if (d <= brain.CraftyTriggerRange)
                     {
@@ -394,7 +394,7 @@ namespace DaltaNex
         {
             float now = Time.time;
             // Leads only while heading to a node without approaching, at most every 3 s.
-            if (brain.CurState != RuinedBrain.S_TO_NODE || brain.IsApproaching || now < nextLead) return false;
+            if (brain.CurState != RuinedBrain.StChase || brain.IsApproaching || now < nextLead) return false;
             nextLead = now + 3f;
             int led = 0;
             List<RuinedBrain> all = RuinedBrain.All;
@@ -495,8 +495,8 @@ namespace DaltaNex
 
         private void Abort(RuinedBrain brain)
         {
-            // Only a sniff that still holds S_APPROACH is sent home.
-            if (phase == Sniff && brain.CurState == RuinedBrain.S_APPROACH) brain.ToState(RuinedBrain.S_AT_HOME);
+            // Only a sniff that still holds StObserve is sent home.
+            if (phase == Sniff && brain.CurState == RuinedBrain.StObserve) brain.ToState(RuinedBrain.StSearch);
             phase = Idle; item = null; nextSniff = Time.time + brain.PickyCooldown;
         }
 
@@ -512,7 +512,7 @@ namespace DaltaNex
                 {
                     GameNetcodeStuff.PlayerControllerB taker = watchItem.playerHeldBy;
                     int s = brain.CurState;
-                    if ((s == RuinedBrain.S_AT_HOME || s == RuinedBrain.S_TO_NODE || s == RuinedBrain.S_APPROACH)
+                    if ((s == RuinedBrain.StSearch || s == RuinedBrain.StChase || s == RuinedBrain.StObserve)
                         && brain.NavReady && brain.Strikeable(taker, 26f))
                     {
                         brain.BecomeAngry(brain.PickyAngerTime, brain.PickyBites);
@@ -537,8 +537,8 @@ namespace DaltaNex
             {
                 case Idle:
                 {
-                    if (brain.CurState != RuinedBrain.S_AT_HOME || brain.Seen || now < nextSniff || now < nextSearch) return false;
-                    nextSearch = now + 2f;
+                    if (brain.CurState != RuinedBrain.StSearch || brain.Seen || now < nextSniff || now < nextSearch) return false;
+                    nextSearch = now + brain.PickySearchEvery;
                     item = FindLoot(brain, now);
                     if (item)
                     {
@@ -558,7 +558,7 @@ namespace DaltaNex
                     // Reasons are tested in this order, so a vanished item wins over a picked-up
                     // one. A stall only counts after 3.5 s.
                     string why = !item ? "objet-disparu" : item.isHeld ? "objet-ramasse"
-                        : brain.CurState != RuinedBrain.S_AT_HOME ? "etat-" + brain.CurState
+                        : brain.CurState != RuinedBrain.StSearch ? "etat-" + brain.CurState
                         : brain.Stalled && now - phaseSince > 3.5f ? "bloque"
                         : now - phaseSince > 20f ? "delai" : null;
                     if (why != null) { if (Plugin.ProfileAI) brain.LogAbility("gourmand-abandon raison=" + why
@@ -566,7 +566,7 @@ namespace DaltaNex
                     // Within 1.5 m horizontally the critter stops and sniffs for a random time.
                     if (Flat(item.transform.position, brain.transform.position) <= 1.5f)
                     {
-                        brain.Stop(); brain.ToState(RuinedBrain.S_APPROACH);
+                        brain.Stop(); brain.ToState(RuinedBrain.StObserve);
                         sniffUntil = now + brain.Rand(brain.PickySniffMin, brain.PickySniffMax); brain.Say(brain.PickySound);
                         phase = Sniff;
                         if (Plugin.ProfileAI) brain.LogAbility("gourmand-renifle objet=" + item.name);
@@ -578,8 +578,8 @@ namespace DaltaNex
                 }
                 case Sniff:
                 {
-                    // Some other code changed the state: end the sniff without forcing S_AT_HOME.
-                    if (brain.CurState != RuinedBrain.S_APPROACH)
+                    // Some other code changed the state: end the sniff without forcing StSearch.
+                    if (brain.CurState != RuinedBrain.StObserve)
                     {
                         if (Plugin.ProfileAI) brain.LogAbility("gourmand-fin raison=etat-" + brain.CurState);
                         phase = Idle; item = null; nextSniff = now + brain.PickyCooldown; return false;
@@ -588,7 +588,7 @@ namespace DaltaNex
                     if (now >= sniffUntil)
                     {
                         if (Plugin.ProfileAI) brain.LogAbility("gourmand-fin raison=duree");
-                        brain.ToState(RuinedBrain.S_AT_HOME);
+                        brain.ToState(RuinedBrain.StSearch);
                         // The sniffed item is skipped by FindLoot for 60 s.
                         lastItem = item; lastItemUntil = now + 60f;
                         watchUntil = now + brain.PickyWatchTime;

@@ -20,6 +20,12 @@ public sealed class DelightBrain : CreatureBrain
 
     readonly NetworkVariable<int> hitsNet = new();
 
+    protected override void __initializeVariables()
+    {
+        hitsNet.Initialize(this); __nameNetworkVariable(hitsNet, "hitsNet"); NetworkVariableFields.Add(hitsNet);
+        base.__initializeVariables();
+    }
+
     public bool LightsFlicker = true;
     public bool ImpactShake = true;
     public float LightsRange = 20f;
@@ -129,7 +135,7 @@ public sealed class DelightBrain : CreatureBrain
         if (!victim || !HUDManager.Instance) return;
         var distance = Vector3.Distance(transform.position, victim.transform.position);
         if (distance >= ImpactShakeRange) return;
-        Plugin.Shake(ScreenShakeType.Big);
+        Plugin.Shake(ScreenShakeType.Small);
         // The shake plays on every impact. Only the first is logged per creature.
         if (impactShakeLogged) return;
         impactShakeLogged = true;

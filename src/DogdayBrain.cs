@@ -20,6 +20,9 @@ namespace DaltaNex
         const float BoostedSpeed = 7f;                          // his run while enraged
         const float AttackStartRange = 2f;
 
+        // His states over the base brain's numbers: a strike resolves as an Attack, a death is Dead.
+        static class S { internal const int Idle = 0, Investigate = 1, Chase = 2, Strike = 5, Attacking = 5, Death = 6; }
+
         readonly NetworkVariable<int> boostedChase = new NetworkVariable<int>(0, NetworkVariableReadPermission.Everyone); // 1 while enraged
 
         float noiseAt = float.NegativeInfinity;

@@ -194,8 +194,8 @@ namespace DaltaNex
                         {
                             // Sprint must be held without a break for 1 s. Letting go resets the
                             // timer.
-                            effect.Brain.RequestRelease(local);
                             Finish(i, "sprint", true);
+                            effect.Brain.RequestRelease(local);
                             continue;
                         }
                     }

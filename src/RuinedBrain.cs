@@ -85,6 +85,12 @@ namespace DaltaNex
         float watchTime = 6f;
         CritterAbility ability = CritterAbility.None;
         readonly NetworkVariable<int> gazeTarget = new NetworkVariable<int>(NoGaze, NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Server);
+
+        protected override void __initializeVariables()
+        {
+            gazeTarget.Initialize(this); __nameNetworkVariable(gazeTarget, "gazeTarget"); NetworkVariableFields.Add(gazeTarget);
+            base.__initializeVariables();
+        }
         public bool BiteMotion = true;
         public float CatnapHearingFactor = 2.2f;
 
