@@ -108,8 +108,8 @@ namespace UnityEngine
             if (target is GameObject gameObject)
             {
                 foreach (var child in gameObject.transform.children.ToArray()) Destroy(child.gameObject);
-                foreach (var component in gameObject.components.ToArray().Reverse()) Destroy(component);
-                gameObject.destroyed = true;
+                foreach (var component in gameObject.components.Skip(1).Reverse().ToArray()) Destroy(component);
+                gameObject.transform.destroyed = gameObject.destroyed = true;
                 gameObject.transform.parent?.children.Remove(gameObject.transform);
                 scene.Remove(gameObject);
                 return;

@@ -41,9 +41,10 @@ namespace UnityEngine
         {
             var scale = transform.lossyScale;
             var half = Vector3.Scale(size, scale) * 0.5f;
-            var world = new Bounds(position + rotation * Vector3.Scale(scale, center), Vector3.zero);
+            var middle = position + rotation * Vector3.Scale(scale, center);
+            var world = new Bounds(middle, Vector3.zero);
             for (var i = 0; i < 8; i++)
-                world.Encapsulate(world.center + rotation * new Vector3((i & 1) == 0 ? -half.x : half.x,
+                world.Encapsulate(middle + rotation * new Vector3((i & 1) == 0 ? -half.x : half.x,
                     (i & 2) == 0 ? -half.y : half.y, (i & 4) == 0 ? -half.z : half.z));
             return world;
         }
