@@ -219,9 +219,12 @@ public abstract class EnemyAI : NetworkBehaviour
         HostRecord.Note($"{enemyType.enemyName} #{NetworkObjectId} died");
     }
 
+    /// <summary>The owner kills the enemy, and so does every client.</summary>
     public void KillEnemyOnOwnerClient(bool overrideDestroy = false)
     {
-        if (IsOwner) KillEnemy(overrideDestroy);
+        if (!IsOwner) return;
+        KillEnemy(overrideDestroy);
+        SendToClients(replica => ((EnemyAI)replica).KillEnemy(overrideDestroy));
     }
 
     public virtual void DetectNoise(Vector3 noisePosition, float noiseLoudness, int timesPlayedInOneSpot = 0, int noiseID = 0) { }

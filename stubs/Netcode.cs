@@ -364,12 +364,13 @@ namespace Unity.Netcode
         }
     }
 
-    public struct FastBufferWriter
+    /// <summary>A class here, so every copy writes to the one buffer.</summary>
+    public sealed class FastBufferWriter
     {
         public struct ForPrimitives { }
 
-        MemoryStream stream;
-        MemoryStream Stream => stream ??= new MemoryStream();
+        readonly MemoryStream stream = new();
+        MemoryStream Stream => stream;
 
         internal byte[] ToArray() => Stream.ToArray();
 

@@ -65,7 +65,7 @@ namespace UnityEngine
             internal readonly List<(float Time, string Function, string Argument)> Events = new();
         }
 
-        /// <summary>From any state to To, when every condition holds: a trigger set, or a bool at a value; an edge transition fires only as its conditions come to hold.</summary>
+        /// <summary>From any state to To, when every condition holds: a trigger set, or a bool at a value; an edge transition fires only as its conditions come to hold, and not into the state playing.</summary>
         internal sealed class Transition
         {
             internal State To;
@@ -198,7 +198,7 @@ namespace UnityEngine
                 var rose = holds && !held.Contains(transition);
                 if (transition.Edge) { if (holds) held.Add(transition); else held.Remove(transition); }
                 if (!holds) continue;
-                if (transition.Conditions.Any(c => IsTrigger(c.Parameter)) || transition.Edge && rose) fired ??= transition;
+                if (transition.Conditions.Any(c => IsTrigger(c.Parameter)) || transition.Edge && rose && transition.To != now.Definition) fired ??= transition;
                 else if (!transition.Edge) level ??= transition;
             }
             var chosen = fired ?? (oneShot || level?.To == now.Definition ? null : level);
