@@ -541,8 +541,23 @@ namespace GameNetcodeStuff
             HostRecord.Note($"player {actualClientId} fear {targetFearLevel:F2}");
         }
 
+        float feltSlowdown = 1f, feltDrowsiness, feltPush;
+
+        /// <summary>Notes the slowdown, drowsiness and pushes the player starts or stops feeling.</summary>
+        void Feel()
+        {
+            if (Mathf.Abs(hinderedMultiplier - feltSlowdown) >= 0.1f || hinderedMultiplier == 1f && feltSlowdown != 1f)
+                HostRecord.Note($"player {actualClientId} slowdown x{feltSlowdown = hinderedMultiplier:F2}");
+            if (Mathf.Abs(drunknessInertia - feltDrowsiness) >= 0.2f || drunknessInertia == 0f && feltDrowsiness != 0f)
+                HostRecord.Note($"player {actualClientId} drowsiness {feltDrowsiness = drunknessInertia:F2}");
+            var push = externalForceAutoFade.magnitude;
+            if (push > feltPush + 0.5f) HostRecord.Note($"player {actualClientId} pushed {externalForceAutoFade}");
+            feltPush = push;
+        }
+
         void Update()
         {
+            Feel();
             if (externalForceAutoFade.sqrMagnitude > 0.0001f)
             {
                 var push = externalForceAutoFade * Time.deltaTime;

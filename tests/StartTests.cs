@@ -17,6 +17,7 @@ public class StartTests
                      "Attenuees = false", "[Allures]", "Plafonner = true", "[Boxy]", "Jauge.Max = 26", "[Huggy]", "## Le cri de Huggy" })
             Assert.Contains(line, config);
         Assert.Equal(12, ManualLogSource().Count(l => l.Contains("Créature prête")));
+        Assert.DoesNotContain(ManualLogSource(), l => l.Contains("Warning") || l.Contains("Error"));
         var level = world.Facility.Round.currentLevel.Enemies;
         Assert.Equal(12, level.Count);
         foreach (var prefab in level.Select(e => e.enemyType.enemyPrefab))
