@@ -509,6 +509,8 @@ namespace GameNetcodeStuff
             if (health > 0) return;
             isPlayerDead = true;
             this.causeOfDeath = causeOfDeath;
+            isMovementHindered = 0;
+            hinderedMultiplier = 1f;
             HostRecord.Note($"player {actualClientId} died ({causeOfDeath})");
         }
 
