@@ -207,10 +207,16 @@ namespace UnityEngine
         static IEnumerable<(string, string)> Pairs(IEnumerable<string> words) =>
             words.Select(w => w.Split(new[] { '=' }, 2)).Select(p => (p[0], p.Length > 1 ? p[1] : ""));
 
-        static Type TypeNamed(string name) =>
-            AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); } })
+        static readonly Dictionary<string, Type> types = new();
+
+        static Type TypeNamed(string name)
+        {
+            if (types.TryGetValue(name, out var known)) return known;
+            return types[name] = AppDomain.CurrentDomain.GetAssemblies()
+                .SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); } })
                 .FirstOrDefault(t => t.Name == name && typeof(Object).IsAssignableFrom(t))
-            ?? throw new FormatException("no type " + name);
+                ?? throw new FormatException("no type " + name);
+        }
 
         static List<string> Split(string line)
         {

@@ -182,7 +182,7 @@ namespace UnityEngine.AI
             if (NavMesh.SamplePosition(transform.position + offset, out var hit, 5f, areaMask)) transform.position = hit.position;
         }
 
-        /// <summary>One frame of walking: reach the speed at the acceleration, follow the corners, face the heading.</summary>
+        /// <summary>One frame of walking: reach the speed at the acceleration, follow the corners, face the heading while steering a path.</summary>
         internal void Step(float deltaTime)
         {
             if (!isOnNavMesh)
@@ -209,7 +209,7 @@ namespace UnityEngine.AI
             }
             Move(step);
             var heading = new Vector3(velocity.x, 0f, velocity.z);
-            if (updateRotation && heading.sqrMagnitude > 0.01f)
+            if (updateRotation && hasPath && !stopped && heading.sqrMagnitude > 0.01f)
                 transform.rotation = Quaternion.RotateTowards(transform.rotation, Quaternion.LookRotation(heading), angularSpeed * deltaTime);
         }
     }
