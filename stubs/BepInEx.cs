@@ -81,8 +81,6 @@ namespace BepInEx.Logging
         public void LogInfo(object data) => Write("Info", data);
         public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error", data);
-        public void LogMessage(object data) => Write("Message", data);
-        public void LogDebug(object data) => Write("Debug", data);
     }
 }
 
@@ -143,8 +141,6 @@ namespace BepInEx.Configuration
                 }
             }
         }
-
-        public string ConfigFilePath => path;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description = null)
         {

@@ -68,16 +68,6 @@ namespace Unity.Netcode
         /// <summary>A remote player joins; its own process is not simulated.</summary>
         public void ConnectRemoteClient(ulong clientId) => ConnectedClients[clientId] = new NetworkClient { ClientId = clientId };
 
-        public void DisconnectClient(ulong clientId) => ConnectedClients.Remove(clientId);
-
-        public void Shutdown()
-        {
-            ShutdownInProgress = true;
-            foreach (var networkObject in spawned.Values.ToArray()) if (networkObject) networkObject.Despawn();
-            IsServer = IsClient = IsListening = false;
-            ShutdownInProgress = false;
-        }
-
         public void AddNetworkPrefab(GameObject prefab)
         {
             if (!prefab.GetComponent<NetworkObject>()) throw new Exception($"{prefab.name} has no NetworkObject");

@@ -21,7 +21,6 @@ namespace UnityEngine
     public sealed class AnimationClip : Object
     {
         public float length { get; internal set; }
-        public bool isLooping { get; internal set; }
     }
 
     public struct AnimatorClipInfo
@@ -120,8 +119,6 @@ namespace UnityEngine
         }
 
         public void SetBool(string name, bool value) => values[name] = value ? 1f : 0f;
-        public bool GetBool(string name) => values.TryGetValue(name, out var v) && v != 0f;
-        public void SetFloat(string name, float value) => values[name] = value;
         public void SetTrigger(string name) => triggers.Add(name);
         public void ResetTrigger(string name) => triggers.Remove(name);
         public void SetLayerWeight(int layer, float weight) { if (isInitialized && layer < weights.Length) weights[layer] = weight; }

@@ -38,8 +38,6 @@ namespace UnityEngine
         public T LoadAsset<T>(string name) where T : Object =>
             assets.TryGetValue(name, out var asset) ? asset as T : null;
 
-        public string[] GetAllAssetNames() => assets.Keys.ToArray();
-
         void Read(string[] lines)
         {
             var pending = new List<Action>();
@@ -129,7 +127,7 @@ namespace UnityEngine
             var state = new RuntimeAnimatorController.State
             {
                 Name = words[1],
-                Clip = new AnimationClip { name = words[2], length = Number(words[3]), isLooping = words[4] == "loop" },
+                Clip = new AnimationClip { name = words[2], length = Number(words[3]) },
                 Mode = words[4],
                 Hash = Animator.StringToHash(layer.Name + "." + words[1]),
             };

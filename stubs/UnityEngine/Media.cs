@@ -26,14 +26,12 @@ namespace UnityEngine
 
     public sealed class AudioSource : Behaviour
     {
-        public AudioClip clip;
         public float volume = 1f;
         public float pitch = 1f;
         public float minDistance = 1f;
         public float maxDistance = 500f;
         public AudioRolloffMode rolloffMode = AudioRolloffMode.Logarithmic;
         public float spatialBlend;
-        public bool loop;
 
         /// <summary>What was heard, in order: the host's part and the tests read it.</summary>
         public static readonly List<PlayRecord> Plays = new();
@@ -57,8 +55,6 @@ namespace UnityEngine
             }
         }
 
-        public bool isPlaying { get; private set; }
-
         public void PlayOneShot(AudioClip clip, float volumeScale = 1f)
         {
             if (!clip) return;
@@ -67,13 +63,7 @@ namespace UnityEngine
             Played?.Invoke(play);
         }
 
-        public void Play()
-        {
-            isPlaying = clip;
-            if (clip) PlayOneShot(clip, volume);
-        }
-
-        public void Stop() => isPlaying = false;
+        public void Stop() { }
     }
 
     public sealed class Material : Object { }

@@ -98,7 +98,6 @@ namespace UnityEngine.AI
     {
         public Vector3 center;
         public Vector3 size = Vector3.one;
-        public bool carving;
     }
 
     public sealed class NavMeshAgent : Behaviour

@@ -43,11 +43,9 @@ namespace UnityEngine
         public static T Instantiate<T>(T original) where T : Object => (T)Copier.Instantiate(original, null, null);
 
         public static void Destroy(Object target) => Engine.Destroy(target);
-        public static void DontDestroyOnLoad(Object target) { }
 
         public static T[] FindObjectsOfType<T>() where T : Object =>
             Engine.LiveComponents().OfType<T>().Where(c => c is not Component comp || comp.gameObject.activeInHierarchy).ToArray();
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
     }
 
     public sealed class GameObject : Object
@@ -93,7 +91,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => components.Where(c => !c.destroyed).OfType<T>().FirstOrDefault();
-        public Component GetComponent(Type type) => components.FirstOrDefault(c => !c.destroyed && type.IsInstanceOfType(c));
         public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T GetComponentInChildren<T>(bool includeInactive = false) => transform.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
@@ -115,7 +112,6 @@ namespace UnityEngine
         public string tag { get => owner.tag; set => owner.tag = value; }
 
         public T GetComponent<T>() => owner.GetComponent<T>();
-        public Component GetComponent(Type type) => owner.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => owner.TryGetComponent(out component);
         public T GetComponentInChildren<T>(bool includeInactive = false) => owner.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => owner.GetComponentsInChildren<T>(includeInactive);
@@ -129,9 +125,6 @@ namespace UnityEngine
             return default;
         }
         public bool CompareTag(string value) => owner.CompareTag(value);
-
-        /// <summary>Calls every method of that name on this object's behaviours, as Unity does.</summary>
-        public void SendMessage(string methodName, object value = null) => Engine.SendMessage(owner, methodName, value);
     }
 
     public class Behaviour : Component
@@ -139,7 +132,6 @@ namespace UnityEngine
         [SerializeField] bool enabledValue = true;
 
         public virtual bool enabled { get => enabledValue; set => enabledValue = value; }
-        public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -147,7 +139,7 @@ namespace UnityEngine
         internal bool started;
     }
 
-    public sealed class Transform : Component, IEnumerable<Transform>
+    public sealed class Transform : Component
     {
         [SerializeField] Vector3 localPositionValue;
         [SerializeField] Quaternion localRotationValue = Quaternion.identity;
@@ -156,9 +148,6 @@ namespace UnityEngine
         internal readonly List<Transform> children = new();
 
         public Transform parent { get => parentValue; set => SetParent(value, true); }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
-        public Transform root => parentValue == null ? this : parentValue.root;
 
         public void SetParent(Transform value, bool worldPositionStays = true)
         {
@@ -187,7 +176,6 @@ namespace UnityEngine
         }
 
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => localRotationValue.eulerAngles; set => localRotationValue = Quaternion.Euler(value); }
         public Vector3 lossyScale => parentValue == null ? localScaleValue : Vector3.Scale(parentValue.lossyScale, localScaleValue);
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
@@ -200,20 +188,12 @@ namespace UnityEngine
         }
 
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 TransformVector(Vector3 v) => rotation * Vector3.Scale(lossyScale, v);
         public Vector3 InverseTransformPoint(Vector3 p) => Divide(Quaternion.Inverse(rotation) * (p - position), lossyScale);
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         public Vector3 InverseTransformVector(Vector3 v) => Divide(Quaternion.Inverse(rotation) * v, lossyScale);
 
         static Vector3 Divide(Vector3 v, Vector3 s) =>
             new(s.x != 0f ? v.x / s.x : 0f, s.y != 0f ? v.y / s.y : 0f, s.z != 0f ? v.z / s.z : 0f);
-
-        public void LookAt(Vector3 point)
-        {
-            var gap = point - position;
-            if (gap.sqrMagnitude > 1e-9f) rotation = Quaternion.LookRotation(gap);
-        }
 
         /// <summary>A direct child by name.</summary>
         public Transform Find(string childName) => children.FirstOrDefault(c => c.name == childName);
@@ -238,9 +218,6 @@ namespace UnityEngine
 
         public new T[] GetComponentsInChildren<T>(bool includeInactive = false) =>
             SelfAndDescendants(includeInactive).SelectMany(t => t.gameObject.components).Where(c => !c.destroyed).OfType<T>().ToArray();
-
-        public IEnumerator<Transform> GetEnumerator() => children.GetEnumerator();
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public struct LayerMask
@@ -269,12 +246,6 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; }
         public static float unscaledTime => time;
         public static float realtimeSinceStartup => time;
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
-    }
-
-    public static class Application
-    {
-        public static string persistentDataPath => System.IO.Path.GetTempPath();
     }
 }
