@@ -233,4 +233,48 @@ public class CritterTests
         Assert.True(World.Until(() => World.Logged("capacite=gourmand-repere objet=Loot"), 4f));
         Assert.Empty(Engine.Errors);
     }
+
+    [Fact]
+    public void CraftyWaitsAtANodeHiddenInFrontOfThePlayerAndPouncesOnlyOnATurnedBack()
+    {
+        var world = World.Start(Profile);
+        world.Place(world.Mate, -6, -20, -6, -30);
+        world.Place(world.Host, 8, 0, 16, 6); // WallEast hides the nodes (16,6) and (20,0) from this eye
+        var crafty = world.Spawn<RuinedBrain>("CraftyRuinedEnemyType", new Vector3(8, 0, 8), 180f);
+        Assert.True(World.Until(() => World.Logged("embuscade-depart"), 5f));
+        Assert.True(World.Until(() => crafty.currentBehaviourStateIndex == RuinedBrain.StObserve, 12f));
+        var node = crafty.transform.position;
+        Assert.True(node.x > 13f, $"waits at {node}, in the player's sight");
+        // Within 4 m, facing the critter: no pounce.
+        world.Place(world.Host, node.x, node.z - 3.5f, node.x, node.z);
+        World.Run(1f);
+        Assert.False(World.Logged("embuscade-bond"));
+        Assert.Equal(RuinedBrain.StObserve, crafty.currentBehaviourStateIndex);
+        // Turns away: it pounces.
+        world.Place(world.Host, node.x, node.z - 3.5f, node.x, node.z - 10f);
+        Assert.True(World.Until(() => World.Logged("embuscade-bond joueur=0"), 1f));
+        Assert.True(World.Logged("bond:"));
+        Assert.Empty(Engine.Errors);
+    }
+
+    [Fact]
+    public void DogdayHalvesTheWatchOfAnAllyWhileItChasesOncePerCooldown()
+    {
+        const string watch = "ObservationMin = 12\nObservationMax = 12\n";
+        var world = World.Start("[Debug]\nProfileAI = true\n[Timide]\n" + watch + "[Joueur]\n" + watch + "[Agressif]\n" + watch);
+        world.Place(world.Mate, -6, -20, -6, -30);
+        var dogday = world.Spawn<RuinedBrain>("DogdayRuinedEnemyType", new Vector3(-3, 0, 12));
+        var ally = world.Spawn<RuinedBrain>("BubbaRuinedEnemyType", new Vector3(3, 0, 12));
+        Assert.True(World.Until(() => dogday.currentBehaviourStateIndex == RuinedBrain.StObserve
+            && ally.currentBehaviourStateIndex == RuinedBrain.StObserve, 15f));
+        World.Run(2f);
+        Assert.False(World.Logged("meneur"));
+        dogday.HitEnemy(1, world.Host); // straight to the chase, no approach
+        Assert.True(World.Until(() => World.Logged("meneur affectes=1 facteur=0.50"), 0.5f));
+        world.Place(world.Host, 0, -10, 0, 12); // a longer chase: it leads again every 3 s
+        // About 2 + 10 x 0.5 = 7 s of watch instead of 12, shortened once.
+        Assert.True(World.Until(() => ally.currentBehaviourStateIndex == RuinedBrain.StChase, 6f));
+        Assert.Single(BepInEx.Logging.ManualLogSource.Lines, l => l.Contains("meneur"));
+        Assert.Empty(Engine.Errors);
+    }
 }
