@@ -91,6 +91,7 @@ namespace DaltaNex
             gazeTarget.Initialize(this); __nameNetworkVariable(gazeTarget, "gazeTarget"); NetworkVariableFields.Add(gazeTarget);
             base.__initializeVariables();
         }
+
         public bool BiteMotion = true;
         public float CatnapHearingFactor = 2.2f;
 
