@@ -7,7 +7,6 @@ namespace DaltaNex.Tests;
 /// <summary>Job 3: Huggy Wuggy, spawned by the round in a landed facility.</summary>
 public class HuggyTests
 {
-
     const string Profile = "[Debug]\nProfileAI = true\n";
 
     /// <summary>Host at the origin with his back to a Huggy 12 m ahead; the mate far away looking off.</summary>
@@ -44,6 +43,15 @@ public class HuggyTests
         Assert.True(World.Recorded("player 0 died"));
         Assert.Null(world.Host.inAnimationWithEnemy);
         Assert.Empty(Engine.Errors);
+    }
+
+    [Fact]
+    public void WithMildShakesTheRoarShakesOnlyLightly()
+    {
+        var (_, huggy) = Unwatched(Profile + "[Secousses]\nAttenuees = true\n");
+        Assert.True(World.Until(() => World.Logged("cri : effet sur le joueur local"), 12f));
+        Assert.True(World.Recorded("camera shake Small"));
+        Assert.All(HUDManager.Instance.Shakes, shake => Assert.Equal(ScreenShakeType.Small, shake));
     }
 
     [Fact]
