@@ -66,6 +66,12 @@ public class SharedPlayTests
 
         critter.Receive(DamageMessage, Damage(0, 50), NetworkManager.ServerClientId);
         Assert.Equal(50, world.Host.health);
+
+        // A strike on the second player goes to that player's client and is not applied here.
+        var sent = NetworkManager.Singleton.ConnectedClients[1].MessagesReceived;
+        critter.Hurt(world.Mate, 15);
+        Assert.Equal(sent + 1, NetworkManager.Singleton.ConnectedClients[1].MessagesReceived);
+        Assert.Equal(100, world.Mate.health);
     }
 
     [Fact]
