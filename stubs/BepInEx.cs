@@ -118,7 +118,7 @@ namespace BepInEx.Configuration
         }
     }
 
-    /// <summary>A .cfg file in BepInEx's layout; values found on disk win over the defaults given to Bind.</summary>
+    /// <summary>A .cfg file in BepInEx's layout, written again when a setting new to it is bound; values found on disk win over the defaults given to Bind.</summary>
     public sealed class ConfigFile
     {
         readonly string path;
@@ -146,9 +146,9 @@ namespace BepInEx.Configuration
         {
             if (entries.FirstOrDefault(e => e.Section == section && e.Key == key) is ConfigEntry<T> known) return known;
             var entry = new ConfigEntry<T> { Section = section, Key = key, Description = description, DefaultValue = defaultValue, Value = defaultValue };
-            if (onDisk.TryGetValue((section, key), out var text)) entry.Read(text);
             entries.Add(entry);
-            Save();
+            if (onDisk.TryGetValue((section, key), out var text)) entry.Read(text);
+            else Save();
             return entry;
         }
 
