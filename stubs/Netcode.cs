@@ -132,10 +132,9 @@ namespace Unity.Netcode
             return copy;
         }
 
-        internal IEnumerable<NetworkObject> ReplicasOf(NetworkObject source, ulong clientId) =>
-            replicas.Where(r => r && r.Replicates == source && r.ReplicaFor == clientId);
-
-        internal IEnumerable<NetworkObject> ReplicasOf(NetworkObject source) => replicas.Where(r => r && r.Replicates == source);
+        /// <summary>The replicas of an object that one client, or every client, has.</summary>
+        internal IEnumerable<NetworkObject> ReplicasOf(NetworkObject source, ulong? clientId = null) =>
+            replicas.Where(r => r && r.Replicates == source && (clientId == null || r.ReplicaFor == clientId));
     }
 
     public sealed class NetworkObject : MonoBehaviour
@@ -252,7 +251,7 @@ namespace Unity.Netcode
         protected void __endSendServerRpc(ref FastBufferWriter bufferWriter, uint rpcMethodId, ServerRpcParams serverRpcParams, RpcDelivery rpcDelivery)
         {
             var sender = Replica ? NetworkObject.ReplicaFor.Value : NetworkManager.LocalClientId;
-            var source = Replica ? NetworkObject.Replicates.Behaviours()[Array.IndexOf(NetworkObject.Behaviours(), this)] : this;
+            var source = Replica ? TwinOn(NetworkObject.Replicates) : this;
             var data = bufferWriter;
             if (NetworkManager.IsServer) source.Receive(rpcMethodId, data, sender);
             else NetworkManager.toServer.Add(() => source.Receive(rpcMethodId, data, sender));
@@ -265,10 +264,14 @@ namespace Unity.Netcode
             if (client == manager.LocalClientId) { Receive(rpcMethodId, data, NetworkManager.ServerClientId); return; }
             if (!manager.ConnectedClients.TryGetValue(client, out var remote)) return;
             remote.MessagesReceived++;
-            var index = Array.IndexOf(NetworkObject.Behaviours(), this);
-            foreach (var replica in manager.ReplicasOf(NetworkObject, client))
-                replica.Behaviours()[index].Receive(rpcMethodId, data, NetworkManager.ServerClientId);
+            foreach (var twin in Twins(client)) twin.Receive(rpcMethodId, data, NetworkManager.ServerClientId);
         }
+
+        /// <summary>This behaviour's counterpart on another copy of its object.</summary>
+        NetworkBehaviour TwinOn(NetworkObject copy) => copy.Behaviours()[Array.IndexOf(NetworkObject.Behaviours(), this)];
+
+        /// <summary>This behaviour on the replicas of one client, or of every client.</summary>
+        IEnumerable<NetworkBehaviour> Twins(ulong? clientId = null) => NetworkManager.ReplicasOf(NetworkObject, clientId).Select(TwinOn).ToArray();
 
         /// <summary>Runs the handler registered for the message, as the network layer does on arrival.</summary>
         public void Receive(uint rpcMethodId, FastBufferWriter data, ulong senderClientId)
@@ -284,21 +287,18 @@ namespace Unity.Netcode
         internal void SendToClients(Action<NetworkBehaviour> onReplica)
         {
             if (!IsSpawned || !IsServer) return;
-            var index = Array.IndexOf(NetworkObject.Behaviours(), this);
             foreach (var client in NetworkManager.ConnectedClients.Values.Where(c => c.ClientId != NetworkManager.LocalClientId))
             {
                 client.MessagesReceived++;
-                foreach (var replica in NetworkManager.ReplicasOf(NetworkObject, client.ClientId)) onReplica(replica.Behaviours()[index]);
+                foreach (var twin in Twins(client.ClientId)) onReplica(twin);
             }
         }
 
         internal void VariableChanged(NetworkVariableBase variable)
         {
             if (!IsSpawned || !IsServer) return;
-            var index = Array.IndexOf(NetworkObject.Behaviours(), this);
             var slot = NetworkVariableFields.IndexOf(variable);
-            foreach (var replica in NetworkManager.ReplicasOf(NetworkObject))
-                replica.Behaviours()[index].NetworkVariableFields[slot].CopyFrom(variable);
+            foreach (var twin in Twins()) twin.NetworkVariableFields[slot].CopyFrom(variable);
         }
     }
 
