@@ -115,9 +115,10 @@ public sealed class Plugin : BaseUnityPlugin
         lab?.Poll();
     }
 
-    /// <summary>A creature touching a door: Huggy may smash it, which skips the door's own handling; Miss Delight may kick it.</summary>
+    /// <summary>A creature touching a shut, unlocked door: Huggy may smash it, which skips the door's own handling; Miss Delight may kick it.</summary>
     private static bool DoorContact(DoorLock __instance, Collider other)
     {
+        if (__instance.isLocked || __instance.isDoorOpened) return true;
         var brain = other.GetComponentInParent<CreatureBrain>();
         if (brain is HuggyBrain huggy && huggy.SmashDoor(__instance)) return false;
         if (brain is DelightBrain delight) delight.NearDoor(__instance);

@@ -63,7 +63,7 @@ public class DelightTests
     }
 
     [Fact]
-    public void ChasingSheKicksTheDoorWhichOpensAtTheKicksImpactUnlessLocked()
+    public void ChasingSheKicksTheDoorWhichOpensAtTheKicksImpactAndGoesThroughButALockedDoorStopsHer()
     {
         var world = Begin(out var delight, new Vector3(0, 0, 9), 0f);
         world.Place(world.Host, 0, 22, 0, 30); // beyond the door, looking away
@@ -74,12 +74,14 @@ public class DelightTests
         Assert.False(door.isDoorOpened);
         Assert.True(World.Until(() => door.isDoorOpened, 0.3f));
         Assert.True(World.Recorded("door opened by an enemy"));
+        Assert.True(World.Until(() => delight.transform.position.z > 16f, 5f), $"kept at the door: {delight.transform.position}");
 
         world = Begin(out delight, new Vector3(0, 0, 9), 0f);
         world.Place(world.Host, 0, 22, 0, 30);
         world.Facility.Door.LockDoor();
-        Assert.True(World.Until(() => delight.currentBehaviourStateIndex == 8, 8f));
-        World.Run(1f);
+        Assert.False(World.Until(() => delight.currentBehaviourStateIndex == 8, 8f)); // not kicked
+        Assert.Equal(0, delight.currentBehaviourStateIndex); // stopped at the door, a new route asked
+        Assert.True(delight.transform.position.z > 13f, $"not at the door: {delight.transform.position}");
         Assert.False(world.Facility.Door.isDoorOpened);
         Assert.Empty(Engine.Errors);
     }
