@@ -114,11 +114,11 @@ namespace BepInEx.Configuration
         internal override void Read(string text)
         {
             try { Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture); }
-            catch (FormatException) { }
+            catch (Exception e) { new ManualLogSource("BepInEx").LogWarning($"Setting [{Section}] {Key}: \"{text}\" is not a {typeof(T).Name} ({e.Message}); the default {DefaultSerialized} is kept"); }
         }
     }
 
-    /// <summary>A .cfg file in BepInEx's layout, written again when a setting new to it is bound; values found on disk win over the defaults given to Bind.</summary>
+    /// <summary>A .cfg file in BepInEx's layout, written again when a setting new to it is bound; values found on disk win over the defaults given to Bind, and those not bound yet are kept.</summary>
     public sealed class ConfigFile
     {
         readonly string path;
@@ -155,10 +155,12 @@ namespace BepInEx.Configuration
         public void Save()
         {
             var text = new StringBuilder();
-            foreach (var group in entries.GroupBy(e => e.Section).OrderBy(g => g.Key, StringComparer.Ordinal))
+            var unbound = onDisk.Where(d => !entries.Any(e => e.Section == d.Key.Item1 && e.Key == d.Key.Item2)).ToList();
+            foreach (var section in entries.Select(e => e.Section).Concat(unbound.Select(d => d.Key.Item1)).Distinct().OrderBy(s => s, StringComparer.Ordinal))
             {
-                text.Append('[').Append(group.Key).Append("]\n\n");
-                foreach (var entry in group)
+                text.Append('[').Append(section).Append("]\n\n");
+                foreach (var d in unbound.Where(d => d.Key.Item1 == section)) text.Append(d.Key.Item2).Append(" = ").Append(d.Value).Append("\n\n");
+                foreach (var entry in entries.Where(e => e.Section == section))
                 {
                     if (!string.IsNullOrEmpty(entry.Description)) text.Append("## ").Append(entry.Description).Append('\n');
                     text.Append("# Setting type: ").Append(entry.SettingType.Name).Append('\n');
