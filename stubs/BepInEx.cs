@@ -118,7 +118,7 @@ namespace BepInEx.Configuration
         }
     }
 
-    /// <summary>A .cfg file in BepInEx's layout, written again when a setting new to it is bound; values found on disk win over the defaults given to Bind, and those not bound yet are kept.</summary>
+    /// <summary>A .cfg file in BepInEx's layout, written again when a setting new to it is bound; values found on disk win over the defaults given to Bind, and those not bound yet (left in onDisk) are kept.</summary>
     public sealed class ConfigFile
     {
         readonly string path;
@@ -147,7 +147,7 @@ namespace BepInEx.Configuration
             if (entries.FirstOrDefault(e => e.Section == section && e.Key == key) is ConfigEntry<T> known) return known;
             var entry = new ConfigEntry<T> { Section = section, Key = key, Description = description, DefaultValue = defaultValue, Value = defaultValue };
             entries.Add(entry);
-            if (onDisk.TryGetValue((section, key), out var text)) entry.Read(text);
+            if (onDisk.Remove((section, key), out var text)) entry.Read(text);
             else Save();
             return entry;
         }
@@ -155,11 +155,10 @@ namespace BepInEx.Configuration
         public void Save()
         {
             var text = new StringBuilder();
-            var unbound = onDisk.Where(d => !entries.Any(e => e.Section == d.Key.Item1 && e.Key == d.Key.Item2)).ToList();
-            foreach (var section in entries.Select(e => e.Section).Concat(unbound.Select(d => d.Key.Item1)).Distinct().OrderBy(s => s, StringComparer.Ordinal))
+            foreach (var section in entries.Select(e => e.Section).Concat(onDisk.Keys.Select(k => k.Item1)).Distinct().OrderBy(s => s, StringComparer.Ordinal))
             {
                 text.Append('[').Append(section).Append("]\n\n");
-                foreach (var d in unbound.Where(d => d.Key.Item1 == section)) text.Append(d.Key.Item2).Append(" = ").Append(d.Value).Append("\n\n");
+                foreach (var d in onDisk.Where(d => d.Key.Item1 == section)) text.Append(d.Key.Item2).Append(" = ").Append(d.Value).Append("\n\n");
                 foreach (var entry in entries.Where(e => e.Section == section))
                 {
                     if (!string.IsNullOrEmpty(entry.Description)) text.Append("## ").Append(entry.Description).Append('\n');
