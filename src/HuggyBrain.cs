@@ -328,8 +328,11 @@ namespace DaltaNex
                     break;
                 // Charge : à portée, saisie ou coup de griffe ; sinon poursuite, recherche, embuscade ou épuisement.
                 case 2:
-                    // A grab needs 1.8 m, which is closer than the 3.2 m strike range.
-                    if (CanStrike(player, HitRange))
+                    // A grab needs 1.8 m, which is closer than the 3.2 m strike range. Out of strike
+                    // range the close-in timer is cleared, so a later approach gets its full time.
+                    bool inStrikeRange = CanStrike(player, HitRange);
+                    if (!inStrikeRange) closeInSince = -1f;
+                    if (inStrikeRange)
                     {
                         bool canGrab = Time.time >= nextCharge;
                         // Tout près : il tente la saisie.
@@ -732,8 +735,10 @@ namespace DaltaNex
             // Charge : rugissement au départ, sauf juste après une attaque ou avant la fin du délai entre deux cris.
             if (value == 2)
             {
-                // No roar when returning from a swipe or while the 30 s cooldown runs.
+                // No roar when returning from a swipe or while the 30 s cooldown runs. A new charge
+                // (not the return from a swipe) starts its run timer anew.
                 loudChase = PreviousState != 5 && Time.time >= nextRoar;
+                if (PreviousState != 5) runSince = -1f;
                 if (loudChase)
                 {
                     // The cooldown starts now, with the old value kept in case the roar is
