@@ -97,7 +97,7 @@ namespace DaltaNex
         protected override Vector3 CaptureAnchorOffset { get { return Vector3.down; } }
 
         // Boxy's states over the base brain's numbers. Flee is named but never entered.
-        enum E
+        enum BoxyState
         {
             Patrol = Search, Investigate = Chase, Retreat = CreatureBrain.Retreat, Attack = CreatureBrain.Attack,
             JumpAttack = Special, Grab = Reach, Grabbed = Capture, Flee = 11
@@ -109,13 +109,13 @@ namespace DaltaNex
             base.Update();
             // This runs on every instance, not only the server, so each one drops the wind-up pose
             // on its own after 0.6 s.
-            if (IsSpawned && State == (int)E.Grab && StateAge >= LungeWaitMax)
+            if (IsSpawned && State == (int)BoxyState.Grab && StateAge >= LungeWaitMax)
             {
                 // The wind-up pose only lasts the first stretch of the grab.
                 Bool("Winding", false);
             }
 
-            if (!IsSpawned || !IsServer || State != (int)E.Grab) return;
+            if (!IsSpawned || !IsServer || State != (int)BoxyState.Grab) return;
 
             // A grab lasts at most 2.2 s, and losing the decisions or a stun also ends it. Victim
             // is cleared, and unless dead it goes back to Investigate.
@@ -123,7 +123,7 @@ namespace DaltaNex
             {
                 armWindow = false;
                 Victim = null;
-                if (!isEnemyDead) SetState((int)E.Investigate);
+                if (!isEnemyDead) SetState((int)BoxyState.Investigate);
                 return;
             }
 
@@ -147,7 +147,7 @@ namespace DaltaNex
 
         internal void SetArmWindow(bool open)
         {
-            if (!IsServer || State != (int)E.Grab) return;
+            if (!IsServer || State != (int)BoxyState.Grab) return;
             // A stunned creature never opens the window. Calls made outside the grab or off the
             // server are ignored.
             armWindow = open && !IsStunned;
@@ -213,7 +213,7 @@ namespace DaltaNex
         // Damage accumulates; past the threshold a retreat is queued.
         protected override void OnSurvivingHit(PlayerControllerB attacker)
         {
-            if (State == (int)E.Retreat || State == (int)E.Flee || Leaving)
+            if (State == (int)BoxyState.Retreat || State == (int)BoxyState.Flee || Leaving)
                 // Boxed, fleeing, or already leaving: hits meanwhile don't count.
                 return;
             trackedDamage += LastHitForce;
@@ -263,7 +263,7 @@ namespace DaltaNex
         protected override void OnSpeedMeasured()
         {
             // While boxed, the crank sound repeats.
-            if (State == (int)E.Retreat && !isEnemyDead && Time.time >= nextCrankSound)
+            if (State == (int)BoxyState.Retreat && !isEnemyDead && Time.time >= nextCrankSound)
             {
                 // The crank sound plays every 0.75 s for as long as it is boxed, whether or not
                 // anyone cranks.
@@ -272,7 +272,7 @@ namespace DaltaNex
             }
 
             if (!SpeedKnown || creatureAnimator == null || !creatureAnimator.isInitialized) return;
-            if (isEnemyDead || State == (int)E.Retreat)
+            if (isEnemyDead || State == (int)BoxyState.Retreat)
             {
                 // No stride-driven playback speed while boxed or dead.
                 if (Mathf.Abs(creatureAnimator.speed - 1f) > 0.01f) creatureAnimator.speed = 1f;
@@ -280,7 +280,7 @@ namespace DaltaNex
             }
             // The thresholds form a hysteresis: walking shows above 0.3 and clears below 0.15, so
             // a speed near one threshold does not flicker the flag.
-            var moving = (State == (int)E.Investigate || State == (int)E.Patrol)
+            var moving = (State == (int)BoxyState.Investigate || State == (int)BoxyState.Patrol)
                 && ShownSpeed > (walkingShown ? 0.15f : 0.3f);
             if (moving != walkingShown)
             {
@@ -356,7 +356,7 @@ namespace DaltaNex
             if (dt <= 0f) return;
             // The crank only counts while boxed. A window left over after leaving the box is
             // ignored.
-            var turning = now < crankUntil && State == (int)E.Retreat;
+            var turning = now < crankUntil && State == (int)BoxyState.Retreat;
             if (turning != cranking)
             {
                 cranking = turning;
@@ -369,11 +369,11 @@ namespace DaltaNex
             // 21 after 21 s and the ceiling 26 after 26 s. A held crank takes off 6 per second.
             if (turning)
                 energy -= CrankDrain * dt;
-            else if (State == (int)E.Retreat)
+            else if (State == (int)BoxyState.Retreat)
                 energy += EnergyRise * dt;
-            else if (State == (int)E.Investigate)
+            else if (State == (int)BoxyState.Investigate)
                 energy -= DrainChase * dt;
-            else if (State == (int)E.Patrol)
+            else if (State == (int)BoxyState.Patrol)
                 energy -= DrainSearch * dt;
             else
                 energy -= DrainAttack * dt;
@@ -434,7 +434,7 @@ namespace DaltaNex
             returning = false;
             // It comes out chasing if a player is seen, and otherwise patrolling in the partial
             // shape.
-            SetState(SeenPlayer ? (int)E.Investigate : (int)E.Patrol);
+            SetState(SeenPlayer ? (int)BoxyState.Investigate : (int)BoxyState.Patrol);
         }
 
         // The way back to the box: it boxes once out of sight long enough,
@@ -463,7 +463,7 @@ namespace DaltaNex
                 stuckSince = -1f;
                 // For 2.6 s after boxing, nothing lets it out; see the boxed branch of Think.
                 closedUntil = now + 2.6f;
-                SetState((int)E.Retreat);
+                SetState((int)BoxyState.Retreat);
                 return;
             }
             if (HoldForBox()) { Halt(); return; }
@@ -515,7 +515,7 @@ namespace DaltaNex
         // While boxed, loud noises nearby raise the gauge, at most once a second.
         public override void DetectNoise(Vector3 noisePosition, float noiseLoudness, int timesPlayedInOneSpot = 0, int noiseID = 0)
         {
-            if (State != (int)E.Retreat) { base.DetectNoise(noisePosition, noiseLoudness, timesPlayedInOneSpot, noiseID); return; }
+            if (State != (int)BoxyState.Retreat) { base.DetectNoise(noisePosition, noiseLoudness, timesPlayedInOneSpot, noiseID); return; }
             if (!DecisionsHere || noiseID == 941 || noiseLoudness < NoiseLoudness) return;
             var now = Time.time;
             // Distances are compared squared (14 m by default). At most one noise per second
@@ -538,18 +538,18 @@ namespace DaltaNex
                 // the full 2.77 × 1.8 ≈ 4.99 m/s, so the retreat (3.4) and the return (3.2) are
                 // not throttled. The chase at 4.9 fits under the full cap, and the patrol at 1.2
                 // under the box cap.
-                return (State != (int)E.Patrol || Leaving && !ClipIs("Boxy_BoxWalk"))
+                return (State != (int)BoxyState.Patrol || Leaving && !ClipIs("Boxy_BoxWalk"))
                     ? BoxyStride * BoxyMaxCadence
                     : BoxyBoxStride * BoxyBoxMaxCadence;
             }
         }
 
-        protected override bool Ungoverned { get { return State == (int)E.JumpAttack; } }
+        protected override bool Ungoverned { get { return State == (int)BoxyState.JumpAttack; } }
 
         protected override bool StartGate { get { return true; } }
         protected override bool IsMovingClip(string clip)
         {
-            return clip == "BoxyBooWalk" || (clip == "Boxy_BoxWalk" && State == (int)E.Patrol);
+            return clip == "BoxyBooWalk" || (clip == "Boxy_BoxWalk" && State == (int)BoxyState.Patrol);
         }
 
         // Movement waits briefly after the box shape changes, and while a box
@@ -803,7 +803,7 @@ namespace DaltaNex
             // Only the deciding instance reacts, only while boxed, and only to a player within
             // CrankRange (4.2 m by default). Each use restarts the window from now instead of
             // adding to it.
-            if (DecisionsHere && State == (int)E.Retreat && InRange(player, CrankRange))
+            if (DecisionsHere && State == (int)BoxyState.Retreat && InRange(player, CrankRange))
             {
                 var now = Time.time;
                 var window = HeldCrankWindow;
@@ -819,21 +819,21 @@ namespace DaltaNex
         {
             UpdateEnergy();
             var target = SeenPlayer;
-            if (State == (int)E.Grabbed)
+            if (State == (int)BoxyState.Grabbed)
             {
                 Halt();
                 return;
             }
-            if (State == (int)E.Grab)
+            if (State == (int)BoxyState.Grab)
             {
                 // Held still for the whole reach.
                 Halt();
                 return;
             }
-            if (State == (int)E.Attack || State == (int)E.JumpAttack)
+            if (State == (int)BoxyState.Attack || State == (int)BoxyState.JumpAttack)
             {
                 returning = false;
-                if (State == (int)E.JumpAttack)
+                if (State == (int)BoxyState.JumpAttack)
                 {
                     if (!lungeStarted)
                     {
@@ -857,12 +857,12 @@ namespace DaltaNex
                 }
                 if (!ContinueAttack())
                 {
-                    if (State == (int)E.JumpAttack && lungeStarted) Brake();
-                    SetState((int)E.Investigate);
+                    if (State == (int)BoxyState.JumpAttack && lungeStarted) Brake();
+                    SetState((int)BoxyState.Investigate);
                 }
                 return;
             }
-            if (State == (int)E.Retreat)
+            if (State == (int)BoxyState.Retreat)
             {
                 Halt(); // held still while boxed
                 returning = false;
@@ -922,13 +922,13 @@ namespace DaltaNex
             {
                 lunge = false;
                 nextReach = Time.time + 11f;
-                BeginAttack(target, (int)E.Grab);
+                BeginAttack(target, (int)BoxyState.Grab);
                 return;
             }
-            if (CanStrike(target, 2.8f))
+            if (CanStrike(target, HitRange))
             {
                 lunge = false;
-                BeginAttack(target, (int)E.Attack);
+                BeginAttack(target, (int)BoxyState.Attack);
                 return;
             }
             var now = Time.time;
@@ -940,7 +940,7 @@ namespace DaltaNex
                 lunge = true;
                 lungeStarted = false;
                 nextLunge = Time.time + 8f;
-                BeginAttack(target, (int)E.JumpAttack);
+                BeginAttack(target, (int)BoxyState.JumpAttack);
                 return;
             }
             // This check comes after the three attacks, so a player in reach is still attacked
@@ -954,20 +954,20 @@ namespace DaltaNex
             // and patrols instead.
             if (SinceSeen < 5f && !GivingUp)
             {
-                if (State == (int)E.Investigate && RouteStalled)
+                if (State == (int)BoxyState.Investigate && RouteStalled)
                 {
                     GiveUp(4f);
-                    SetState((int)E.Patrol);
+                    SetState((int)BoxyState.Patrol);
                     Patrol(BoxyPatrolSpeed);
                     return;
                 }
-                SetState((int)E.Investigate);
+                SetState((int)BoxyState.Investigate);
                 // Held while a box clip plays.
                 if (HoldForBox()) { Brake(); Face(target); return; }
                 Go(LastPlayerPosition, 4.9f);
                 return;
             }
-            SetState((int)E.Patrol);
+            SetState((int)BoxyState.Patrol);
             if (HoldForBox()) { Brake(); return; }
 
             if (!TryInvestigate()) Patrol(BoxyPatrolSpeed);
@@ -975,20 +975,20 @@ namespace DaltaNex
 
         protected override void ApplyPose(int value, bool initial)
         {
-            Bool("box", value == (int)E.Retreat);
-            Bool("full", value == (int)E.Investigate || value == (int)E.Attack || value == (int)E.JumpAttack ||
-                value == (int)E.Grab || value == (int)E.Grabbed);
-            Bool("partial", value == (int)E.Patrol);
+            Bool("box", value == (int)BoxyState.Retreat);
+            Bool("full", value == (int)BoxyState.Investigate || value == (int)BoxyState.Attack || value == (int)BoxyState.JumpAttack ||
+                value == (int)BoxyState.Grab || value == (int)BoxyState.Grabbed);
+            Bool("partial", value == (int)BoxyState.Patrol);
             // This uses the rising threshold of 0.3 from the walking check.
-            walkingShown = (value == (int)E.Investigate || value == (int)E.Patrol) && ShownSpeed > 0.3f;
+            walkingShown = (value == (int)BoxyState.Investigate || value == (int)BoxyState.Patrol) && ShownSpeed > 0.3f;
             Bool("walking", walkingShown);
-            Bool("Winding", value == (int)E.Grab);
-            Bool("GrabbedTarget", value == (int)E.Grabbed);
-            if (crank != null) crank.interactable = value == (int)E.Retreat;
+            Bool("Winding", value == (int)BoxyState.Grab);
+            Bool("GrabbedTarget", value == (int)BoxyState.Grabbed);
+            if (crank != null) crank.interactable = value == (int)BoxyState.Retreat;
 
             // The box shape (boxed, partial, full): a change to an open shape
             // holds movement for a short moment (see HoldForBox).
-            var shape = value == (int)E.Retreat ? 0 : value == (int)E.Patrol ? 1 : 2;
+            var shape = value == (int)BoxyState.Retreat ? 0 : value == (int)BoxyState.Patrol ? 1 : 2;
             if (shape != boxShape)
             {
                 // Only a change into an open shape holds movement for 0.25 s. Boxing, or the first
@@ -1001,25 +1001,25 @@ namespace DaltaNex
             if (initial)
             {
                 // A creature already holding a player shows the capture pose.
-                if (value == (int)E.Grabbed) PlayInitialCapturePose();
+                if (value == (int)BoxyState.Grabbed) PlayInitialCapturePose();
                 return;
             }
             // Any state other than boxed stops the song, which is only started while boxed.
-            if (value == (int)E.Retreat) Sound("BoxyRetractFull");
+            if (value == (int)BoxyState.Retreat) Sound("BoxyRetractFull");
             else if (music != null) music.Stop();
 
-            if (value == (int)E.Investigate) Sound("BoxyFullPop1");
-            if (value == (int)E.Attack)
+            if (value == (int)BoxyState.Investigate) Sound("BoxyFullPop1");
+            if (value == (int)BoxyState.Attack)
             {
                 Trigger(PoseVariant == 1 ? "AttackLeft" : "AttackRight");
                 Sound("BoxySwing1");
             }
-            if (value == (int)E.JumpAttack)
+            if (value == (int)BoxyState.JumpAttack)
             {
                 Trigger("JumpHop");
                 Sound("BoxyLeap");
             }
-            if (value == (int)E.Grab) Trigger("ArmGrab");
+            if (value == (int)BoxyState.Grab) Trigger("ArmGrab");
         }
 
         internal override void Footstep() { Sound("BoxyStepHard1"); }
@@ -1030,8 +1030,8 @@ namespace DaltaNex
             if (key == "PlayRandomBoxLandSound") Sound("BoxyCrateLand");
             // The grab sounds play only while still grabbing, so an event that fires after the
             // state changed stays silent.
-            if (key == "PlayRandomGrabLaunchSound" && State == (int)E.Grab) Sound("BoxyGrabLaunch1");
-            if (key == "PlayRandomGrabReadySound" && State == (int)E.Grab) Sound("BoxyGrabReady");
+            if (key == "PlayRandomGrabLaunchSound" && State == (int)BoxyState.Grab) Sound("BoxyGrabLaunch1");
+            if (key == "PlayRandomGrabReadySound" && State == (int)BoxyState.Grab) Sound("BoxyGrabReady");
             if (key == "PlayRandomJumpscareSound") Sound("BoxyJumpscare");
             if (key == "PlayRandomPartialRetractSound") Sound("BoxyRetractPartial");
         }

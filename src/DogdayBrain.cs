@@ -21,7 +21,7 @@ namespace DaltaNex
         const float AttackStartRange = 2f;
 
         // His states over the base brain's numbers: a strike resolves as an Attack, a death is Dead.
-        static class S { internal const int Idle = 0, Investigate = 1, Chase = 2, Strike = 5, Attacking = 5, Death = 6; }
+        static class DogdayState { internal const int Idle = Search, Investigate = Observe, Chase = CreatureBrain.Chase, Strike = Attack, Attacking = Attack, Death = Dead; }
 
         readonly NetworkVariable<int> boostedChase = new NetworkVariable<int>(0, NetworkVariableReadPermission.Everyone); // 1 while enraged
 
@@ -42,7 +42,7 @@ namespace DaltaNex
         internal void AttackClipEnded()
         {
             // An end event in the first 0.3 s of a strike is ignored and cannot end it early.
-            if (State == S.Strike && StateAge > 0.3f) attackClipEnded = true;
+            if (State == DogdayState.Strike && StateAge > 0.3f) attackClipEnded = true;
         }
 
         protected override float SenseRange => 38f;
@@ -116,7 +116,7 @@ namespace DaltaNex
         {
             // Only the side that makes decisions resolves hits, and only against a victim carrying
             // a BoxCollider.
-            if (!DecisionsHere || State != S.Strike || !attackArea || !Victim) return;
+            if (!DecisionsHere || State != DogdayState.Strike || !attackArea || !Victim) return;
             BoxCollider body = Victim.GetComponent<BoxCollider>();
             if (body && Physics.ComputePenetration(attackArea, attackArea.transform.position, attackArea.transform.rotation,
                 body, body.transform.position, body.transform.rotation, out _, out _))
@@ -154,14 +154,14 @@ namespace DaltaNex
             if (flinchUntil > 0f && Time.time >= flinchUntil) ResetFlinch();
 
             bool moving = !isEnemyDead && ventAnimationFinished
-                && (State == S.Idle || State == S.Investigate || State == S.Chase);
+                && (State == DogdayState.Idle || State == DogdayState.Investigate || State == DogdayState.Chase);
             // The two thresholds act as hysteresis. Once standing he needs more than 0.45 m/s to
             // step again, but while stepping he only stops below 0.3 m/s.
             bool wantStep = moving && ShownSpeed > (standing ? 0.45f : 0.3f);
 
             // a gait that is too slow to step, or a strike that has come to a stop, holds a standing pose;
             // the higher bound while standing keeps him from bouncing between standing and stepping
-            bool strikeStopped = !isEnemyDead && ventAnimationFinished && State == S.Strike && StateAge > 0.3f && ShownSpeed < 0.3f;
+            bool strikeStopped = !isEnemyDead && ventAnimationFinished && State == DogdayState.Strike && StateAge > 0.3f && ShownSpeed < 0.3f;
             // When HoldStance declines (no speed yet, a flinch, a transition or a clip that is not
             // moving), this falls through to the normal stride.
             if ((moving && !wantStep || strikeStopped) && HoldStance()) return; // ease to his step's standing pose
@@ -193,7 +193,7 @@ namespace DaltaNex
 
         protected override void OnHeard(Vector3 position, float loudness)
         {
-            if (State == S.Chase || State == S.Attacking) { HeardReaction = "ignore-etat"; return; }
+            if (State == DogdayState.Chase || State == DogdayState.Attacking) { HeardReaction = "ignore-etat"; return; }
             noiseAt = Time.time; noise = position; HeardReaction = "enquete"; // the blast itself is ReceiveLoudNoiseBlast
         }
 
@@ -230,7 +230,7 @@ namespace DaltaNex
                 }
             }
 
-            if (State == S.Strike)
+            if (State == DogdayState.Strike)
             {
                 FaceSlowly(Victim, 30f);
                 // the strike ends when his clip ends, or after AttackLength at the latest
@@ -245,16 +245,16 @@ namespace DaltaNex
                     // t=10 s that ends at 11 s gives recoverUntil 11.4 s, and a swing that ran
                     // longer than 1.4 s lets him strike again as soon as it ends.
                     recoverUntil = attackStartedAt + RecoveryTime;
-                    SetState(S.Chase);
+                    SetState(DogdayState.Chase);
                 }
                 return;
             }
 
             PlayerControllerB seen = SeenPlayer;
             if (seen) lostTrack = false;
-            else if (State == S.Chase && SinceSeen > 3f && ShownSpeed < 0.3f) lostTrack = true; // he reached where he saw the player and never found them
+            else if (State == DogdayState.Chase && SinceSeen > 3f && ShownSpeed < 0.3f) lostTrack = true; // he reached where he saw the player and never found them
 
-            if (CanStrike(seen, 2f) && Time.time >= recoverUntil)
+            if (CanStrike(seen, AttackStartRange) && Time.time >= recoverUntil)
             {
                 Vector3 faceTo = Vector3.ProjectOnPlane(seen.transform.position - transform.position, Vector3.up);
                 // Unlike FaceSlowly, which turns at most 30° per call, the swing starts facing the
@@ -262,12 +262,12 @@ namespace DaltaNex
                 if (faceTo.sqrMagnitude > 0.01f) transform.rotation = Quaternion.LookRotation(faceTo);
                 attackStartedAt = Time.time;
                 attackClipEnded = false;
-                BeginAttack(seen, S.Strike);
+                BeginAttack(seen, DogdayState.Strike);
             }
-            else if (CanStrike(seen, 2f))
+            else if (CanStrike(seen, AttackStartRange))
             {
                 // still recovering from his last swing: keep closing in and turn towards the player
-                SetState(S.Chase);
+                SetState(DogdayState.Chase);
                 // ChasePace reads boostedChase as last written.
                 Go(LastPlayerPosition, ChasePace);
                 FaceSlowly(seen, 30f);
@@ -275,36 +275,36 @@ namespace DaltaNex
             else if (SinceSeen < 8f && !GivingUp && !lostTrack)
             {
                 // A stalled route ends the chase: he gives up for 4 s and patrols.
-                if (State == S.Chase && RouteStalled) { GiveUp(4f); SetState(S.Idle); Patrol(PatrolSpeed); }
+                if (State == DogdayState.Chase && RouteStalled) { GiveUp(4f); SetState(DogdayState.Idle); Patrol(PatrolSpeed); }
                 else
                 {
                     // The value is written only while the network is live, and every client reads
                     // it through ChasePace.
                     if (NetLive) boostedChase.Value = Time.time < enragedUntil ? 1 : 0; // the faster run while enraged
-                    SetState(S.Chase);
+                    SetState(DogdayState.Chase);
                     Go(LastPlayerPosition, ChasePace);
                 }
             }
             else if (Time.time - noiseAt < 7f && (noise - transform.position).sqrMagnitude > 4f)
             {
-                SetState(S.Investigate);
+                SetState(DogdayState.Investigate);
                 Go(noise, InvestigateSpeed);
             }
-            else { SetState(S.Idle); Patrol(PatrolSpeed); }
+            else { SetState(DogdayState.Idle); Patrol(PatrolSpeed); }
         }
 
         protected override void ApplyPose(int value, bool initial)
         {
             // && binds tighter than ||. The animator speed is reset unless he is standing in one
             // of the three gait states, so leaving a gait never keeps a clip frozen at speed 0.
-            if (!standing || value != (int)S.Idle && value != (int)S.Investigate && value != (int)S.Chase) // only a held gait keeps its standing pose
+            if (!standing || value != DogdayState.Idle && value != DogdayState.Investigate && value != DogdayState.Chase) // only a held gait keeps its standing pose
             {
                 standing = false;
                 creatureAnimator.speed = 1f;
             }
             switch (value)
             {
-                case (int)S.Death:
+                case DogdayState.Death:
                     Trigger("KillEnemy");
                     if (!initial) Sound("DogdayDie1");
                     ResetFlinch();
@@ -316,7 +316,7 @@ namespace DaltaNex
                     // On the initial pose only Death acts, and it plays its trigger without the
                     // death sound.
                     if (initial) return;
-                    if (value == (int)S.Strike) { standing = false; creatureAnimator.speed = 1f; Trigger("Attacking"); Sound("DogdayAttack1"); }
+                    if (value == DogdayState.Strike) { standing = false; creatureAnimator.speed = 1f; Trigger("Attacking"); Sound("DogdayAttack1"); }
                     break;
             }
         }
