@@ -169,7 +169,7 @@ namespace DaltaNex
                 brain.EndCapture(false, true);
         }
 
-        protected virtual int CaptureRecoveryState => 2;
+        protected virtual int CaptureRecoveryState => Chase;
 
         protected virtual float CaptureStrikeAfter => float.PositiveInfinity;
         protected virtual Vector3 CaptureAnchorOffset => Vector3.zero;
@@ -749,7 +749,7 @@ namespace DaltaNex
         public override void OnNetworkDespawn()
         {
             // During shutdown the player is released without being teleported.
-            ReleaseLocalPlayer((bool)NetworkManager && !NetworkManager.ShutdownInProgress);
+            ReleaseLocalPlayer(NetworkManager && !NetworkManager.ShutdownInProgress);
             // Clears the server-side captive's link to this creature.
             if (captive != null && ReferenceEquals(captive.inAnimationWithEnemy, this))
                 captive.inAnimationWithEnemy = null;

@@ -1,8 +1,9 @@
 /*
- * Runs a hunting creature as a state machine driven from Think: patrol (0), stalking (1), charge
- * (2), a pause state (4), a swipe (5) and a capture state (10) that the base brain manages.
+ * Runs a hunting creature as a state machine driven from Think: patrol (Search), stalking
+ * (Observe), charge (Chase), a pause state (Rest), a swipe (Attack) and a capture state (Capture)
+ * that the base brain manages.
  * Sightings arrive through SeenPlayer, SinceSeen and LastPlayerPosition, and noises arrive through
- * OnHeard. Stalking, ambush, exhaustion and noise-chasing are all sub-modes of state 1, chosen by
+ * OnHeard. Stalking, ambush, exhaustion and noise-chasing are all sub-modes of Observe, chosen by
  * the flags ambushing, exhausted and heardStalk, and every entry path resets those flags together.
  * ApplyPose turns each state change into animator bools, triggers and sounds, and it arms the
  * charge roar that OnSpeedMeasured fires once the body has slowed. OnSpeedMeasured also fits clip
@@ -36,7 +37,7 @@ namespace DaltaNex
 
         /// <summary>
         /// Fixed combat figures: senses reach 40 m, strikes reach 3.2 m, a swipe lasts 1.15 s with
-        /// a 0.45 s wind-up and deals 35 damage, and capture recovery goes to state 4, the
+        /// a 0.45 s wind-up and deals 35 damage, and capture recovery goes to Rest, the
         /// halt-and-wait case in Think.
         /// </summary>
         protected override float SenseRange { get { return 40f; } }
@@ -44,7 +45,7 @@ namespace DaltaNex
         protected override float AttackWindup { get { return 0.45f; } }
         protected override float AttackLength { get { return 1.15f; } }
         protected override int AttackDamage { get { return 35; } }
-        protected override int CaptureRecoveryState { get { return 4; } }
+        protected override int CaptureRecoveryState { get { return Rest; } }
 
         const bool HuggyMirrorIsLeft = true;
         // Hash nul : aucun état de saisie trouvé ; l'état est résolu par nom à l'exécution.
@@ -75,8 +76,7 @@ namespace DaltaNex
         bool roarPending;
         float roarPendingSince;
         /// <summary>
-        /// Minimum seconds between charge roars. TryBeginAmbush also uses this value as the largest
-        /// flat distance, in metres, a hiding node may be from the creature.
+        /// Minimum seconds between charge roars.
         /// </summary>
         const float RoarCooldown = 30f;
         float nextRoar;
@@ -91,7 +91,7 @@ namespace DaltaNex
         /// </summary>
         bool loudChase;
         /// <summary>
-        /// Sub-modes of state 1, checked in the order exhausted, ambushing, then heardStalk; when
+        /// Sub-modes of Observe, checked in the order exhausted, ambushing, then heardStalk; when
         /// none is set, plain stalking runs.
         /// </summary>
         bool ambushing;
@@ -133,7 +133,7 @@ namespace DaltaNex
         float ambushArriveBy;
         float nextGaze;
         /// <summary>
-        /// Deadline written by OnSurvivingHit and read once by state 4 in Think to decide whether
+        /// Deadline written by OnSurvivingHit and read once by Rest in Think to decide whether
         /// the charge resumes.
         /// </summary>
         float resumeUntil;
@@ -304,13 +304,13 @@ namespace DaltaNex
                 // new one.
                 searchedOnce = searching = false;
             }
-            // heardStalk only matters in state 1. Clearing it in every other state stops an old
+            // heardStalk only matters in Observe. Clearing it in every other state stops an old
             // noise chase from taking over the next stalk.
-            if (State != 1) heardStalk = false;
+            if (State != Observe) heardStalk = false;
             switch (State)
             {
                 // Patrouille : il repère le joueur, enquête sur un bruit, ou patrouille.
-                case 0:
+                case Search:
                     // A sighting scares the player and starts the stalk. Without one, it tries the
                     // base investigation and otherwise patrols.
                     if (player) { Scare(player, 0.65f); BeginStalk(player); }
@@ -318,7 +318,7 @@ namespace DaltaNex
                     else Patrol(HuggyPatrolSpeed);
                     break;
                 // Traque : épuisé, embusqué, sur la piste d'un bruit, ou à la poursuite discrète du joueur.
-                case 1:
+                case Observe:
                     // Priority order: exhaustion first, then ambush, then noise-chasing, then
                     // plain stalking.
                     if (exhausted) ThinkExhausted();
@@ -327,7 +327,7 @@ namespace DaltaNex
                     else ThinkStalk(player);
                     break;
                 // Charge : à portée, saisie ou coup de griffe ; sinon poursuite, recherche, embuscade ou épuisement.
-                case 2:
+                case Chase:
                     // A grab needs 1.8 m, which is closer than the 3.2 m strike range. Out of strike
                     // range the close-in timer is cleared, so a later approach gets its full time.
                     bool inStrikeRange = CanStrike(player, HitRange);
@@ -353,17 +353,17 @@ namespace DaltaNex
                         // Clears the close-in timer so the next approach gets its full time.
                         closeInSince = -1f;
                         Scare(player, 0.4f);
-                        BeginAttack(player, 5);
+                        BeginAttack(player, Attack);
                     }
                     else if (StateAge > ChargeMax) BeginExhaust();
                     else if (SinceSeen > 4.5f)
                     {
                         if (TryBeginAmbush()) { }
-                        else SetState(4);
+                        else SetState(Rest);
                     }
-                    else if (RouteStalled) SetState(4);
+                    else if (RouteStalled) SetState(Rest);
                     // Cri de démarrage : il s'arrête face au joueur le temps du cri.
-                    else if (loudChase && StateAge < 5f && (StateAge < 0.25f || roarPending || Roaring()))
+                    else if (loudChase && StateAge < RoarHold && (StateAge < 0.25f || roarPending || Roaring()))
                     { Halt(); Face(player); runSince = -1f; }
                     // Plan de recherche : il file vers une case du couloir choisie quand il l'a perdu.
                     else if (searching && SinceSeen > 0.5f && FlatDistance(transform.position, searchPoint) > 1f)
@@ -383,14 +383,14 @@ namespace DaltaNex
                     else { lastSweep = Time.time; if (runSince < 0f) runSince = Time.time; Go(LastPlayerPosition, Time.time - runSince > 3f ? 6.5f : 5.5f); }
                     break;
                 // Coup de griffe : à la fin, il reprend la charge.
-                case 5: if (!ContinueAttack()) SetState(2); break;
-                case 3: break;
-                case 4:
+                case Attack: if (!ContinueAttack()) SetState(Chase); break;
+                case Retreat: break;
+                case Rest:
                     Halt();
                     // Libéré d'une saisie par un coup : il reprend la charge tant que le délai court.
-                    if (resumeUntil > 0f) { bool keepChase = Time.time < resumeUntil; resumeUntil = 0f; if (keepChase) { SetState(2); break; } }
+                    if (resumeUntil > 0f) { bool keepChase = Time.time < resumeUntil; resumeUntil = 0f; if (keepChase) { SetState(Chase); break; } }
                     // After 4 s paused, it returns to patrol.
-                    if (StateAge > 4f) SetState(0);
+                    if (StateAge > 4f) SetState(Search);
                     break;
             }
         }
@@ -403,21 +403,21 @@ namespace DaltaNex
         // --- Écoute : un bruit lointain le fait enquêter ; un bruit proche lance une traque vers sa source ---
         protected override void OnHeard(Vector3 position, float loudness)
         {
-            // Only patrol, or an ambush inside state 1, can react to a noise. Every other case
+            // Only patrol, or an ambush inside Observe, can react to a noise. Every other case
             // records why it ignored the noise in HeardReaction.
-            bool interruptible = State == 1 && ambushing;
-            if (State != 0 && !interruptible) { HeardReaction = State == 1 && heardStalk ? "traque-suivi" : "ignore-etat"; return; }
+            bool interruptible = State == Observe && ambushing;
+            if (State != Search && !interruptible) { HeardReaction = State == Observe && heardStalk ? "traque-suivi" : "ignore-etat"; return; }
             float distance = FlatDistance(transform.position, position);
             // At HeardStalkRange (15 m) or more, patrol only investigates and an ambush ignores
             // the noise. A noise at 10 m starts a chase toward its source instead.
             if (distance >= HeardStalkRange)
             {
-                if (State == 0) { BeginInvestigation(position, HuggyObserveSpeed); HeardReaction = "enquete"; }
+                if (State == Search) { BeginInvestigation(position, HuggyObserveSpeed); HeardReaction = "enquete"; }
                 else HeardReaction = "ignore-loin";
                 return;
             }
             if (IsStunned || !agent.enabled || !agent.isOnNavMesh) { HeardReaction = "ignore-etat"; return; }
-            // Resets the same sub-mode fields as BeginStalk, so that state 1 picks the noise
+            // Resets the same sub-mode fields as BeginStalk, so that Observe picks the noise
             // chase.
             ambushing = exhausted = ambushWaiting = false;
             stalkFrozen = stalkWasWatched = false;
@@ -425,19 +425,19 @@ namespace DaltaNex
             stalkLastPosition = transform.position;
             heardStalk = true;
             heardStalkSince = Time.time;
-            // An ambush is already in state 1, so the code switches to 0 and then back to 1 rather
-            // than setting the same state again.
-            if (interruptible) SetState(0);
-            SetState(1);
+            // An ambush is already in Observe, so the code switches to Search and then back to
+            // Observe rather than setting the same state again.
+            if (interruptible) SetState(Search);
+            SetState(Observe);
             HeardReaction = "traque";
             if (Plugin.ProfileAI) Plugin.Log.LogInfo($"Huggy #{NetworkObjectId} traque au bruit debut dist={distance:F1}");
         }
 
         void ThinkHeardStalk(PlayerControllerB player)
         {
-            // A sighting turns the noise chase into a normal stalk. It passes through state 0
-            // because it is already in state 1.
-            if (player) { heardStalk = false; SetState(0); BeginStalk(player); return; }
+            // A sighting turns the noise chase into a normal stalk. It passes through Search
+            // because it is already in Observe.
+            if (player) { heardStalk = false; SetState(Search); BeginStalk(player); return; }
             UpdateWatched();
             Vector3 here = transform.position;
             // The chase ends after HeardStalkMax seconds, within HeardStalkArrive metres of the
@@ -446,7 +446,7 @@ namespace DaltaNex
             {
                 heardStalk = false;
                 if (Plugin.ProfileAI) Plugin.Log.LogInfo($"Huggy #{NetworkObjectId} traque au bruit fin duree={Time.time - heardStalkSince:F1} dist={FlatDistance(here, HeardPosition):F1}");
-                SetState(0);
+                SetState(Search);
             }
             else if (watched) Halt();
             else Go(HeardPosition, HuggyObserveSpeed);
@@ -464,7 +464,7 @@ namespace DaltaNex
             stalkLastPosition = transform.position;
             stalkNumber++;
             if (Plugin.ProfileAI) Plugin.Log.LogInfo($"Huggy #{NetworkObjectId} traque debut n={stalkNumber} dist={FlatDistance(transform.position, player.transform.position):F1}");
-            SetState(1);
+            SetState(Observe);
         }
 
         /// <summary>
@@ -504,7 +504,7 @@ namespace DaltaNex
             if (SinceSeen > 4f)
             {
                 EndStalk("perdu", null);
-                if (!TryBeginAmbush()) SetState(0); // repli : une embuscade s'il trouve une cachette
+                if (!TryBeginAmbush()) SetState(Search); // repli : une embuscade s'il trouve une cachette
                 return;
             }
             // It charges after StalkMax seconds (15 s) or once the player is within StalkCharge (7
@@ -513,7 +513,7 @@ namespace DaltaNex
             {
                 EndStalk(StateAge > StalkMax ? "delai" : "proche", player);
                 Scare(player, 0.75f);
-                SetState(2);
+                SetState(Chase);
             }
             else if (watched) { Halt(); if (!stalkFrozen && Plugin.ProfileAI) Plugin.Log.LogInfo($"Huggy #{NetworkObjectId} traque fige regarde dist={(player ? FlatDistance(here, player.transform.position) : -1f):F1}"); stalkFrozen = true; }
             else { if (stalkFrozen && Plugin.ProfileAI) Plugin.Log.LogInfo($"Huggy #{NetworkObjectId} traque avance hors-regard dist={(player ? FlatDistance(here, player.transform.position) : -1f):F1}"); stalkFrozen = false; Go(LastPlayerPosition, HuggyObserveSpeed); }
@@ -547,7 +547,7 @@ namespace DaltaNex
                 // A node must be 5–18 m from the target, within 2 m of the creature's height, and
                 // within 30 m of the creature.
                 if (distance < AmbushMinDist || distance > AmbushMaxDist) continue;
-                if (Mathf.Abs(point.y - here.y) > 2f || FlatDistance(point, here) > RoarCooldown) continue;
+                if (Mathf.Abs(point.y - here.y) > 2f || FlatDistance(point, here) > 30f) continue;
                 examined++;
                 // Cachette : le nœud doit être caché de la dernière position vue du joueur.
                 if (!Physics.Linecast(cornerEye, point + Vector3.up * 1.4f, visibility, QueryTriggerInteraction.Ignore)) continue;
@@ -571,7 +571,7 @@ namespace DaltaNex
             // Gives the creature AmbushArrive seconds (12 s) to reach the node.
             ambushArriveBy = Time.time + AmbushArrive;
             if (Plugin.ProfileAI) Plugin.Log.LogInfo($"Huggy #{NetworkObjectId} cachette choisie examines={examined} dist-point-vu={FlatDistance(ambushTarget, target):F1} dist-huggy={FlatDistance(ambushTarget, here):F1}");
-            SetState(1);
+            SetState(Observe);
             return true;
         }
 
@@ -596,7 +596,7 @@ namespace DaltaNex
             else
             {
                 // After AmbushMax seconds (25 s) of waiting, it goes back to patrol.
-                if (Time.time > ambushUntil) { ambushing = ambushWaiting = false; if (Plugin.ProfileAI) Plugin.Log.LogInfo($"Huggy #{NetworkObjectId} cachette delai ecoule"); SetState(0); return; }
+                if (Time.time > ambushUntil) { ambushing = ambushWaiting = false; if (Plugin.ProfileAI) Plugin.Log.LogInfo($"Huggy #{NetworkObjectId} cachette delai ecoule"); SetState(Search); return; }
                 Halt();
             }
             // Checked while travelling and while waiting: a player seen within AmbushTrigger (8 m)
@@ -608,12 +608,12 @@ namespace DaltaNex
                 if (Plugin.ProfileAI) Plugin.Log.LogInfo($"Huggy #{NetworkObjectId} cachette embuscade dist={FlatDistance(transform.position, player.transform.position):F1} attendu={(ambushWaiting ? Time.time - (ambushUntil - AmbushMax) : -1f):F1}s");
                 ambushing = ambushWaiting = false;
                 Scare(player, FlatDistance(transform.position, player.transform.position) < 7f ? 0.5f : 0.35f);
-                SetState(2);
+                SetState(Chase);
             }
         }
 
         /// <summary>
-        /// The rest is spent in state 1, so SpeedCap falls to the crouch cap: 2.2 × 1.3 = 2.86 with
+        /// The rest is spent in Observe, so SpeedCap falls to the crouch cap: 2.2 × 1.3 = 2.86 with
         /// the defaults.
         /// </summary>
         void BeginExhaust()
@@ -621,19 +621,19 @@ namespace DaltaNex
             if (Plugin.ProfileAI) Plugin.Log.LogInfo($"Huggy #{NetworkObjectId} epuise apres={StateAge:F1}s repos={ExhaustTime:F1}s");
             exhausted = true; ambushing = false;
             exhaustUntil = Time.time + ExhaustTime;
-            SetState(1);
+            SetState(Observe);
         }
 
         void ThinkExhausted()
         {
             // When the rest ends, a player seen within the last 4.5 s is charged again. Otherwise
-            // it tries an ambush, or else pauses in state 4.
+            // it tries an ambush, or else pauses in Rest.
             if (Time.time >= exhaustUntil)
             {
                 exhausted = false;
                 if (Plugin.ProfileAI) Plugin.Log.LogInfo($"Huggy #{NetworkObjectId} epuisement fini, reprise");
-                if (SinceSeen < 4.5f) SetState(2);
-                else if (!TryBeginAmbush()) SetState(4);
+                if (SinceSeen < 4.5f) SetState(Chase);
+                else if (!TryBeginAmbush()) SetState(Rest);
                 return;
             }
             if (SinceSeen < 4.5f)
@@ -667,7 +667,7 @@ namespace DaltaNex
         {
             // Only the instance making decisions, while charging, not stunned, moving at least
             // SmashSpeed (4 m/s) and with no roar pending, can break a door.
-            if (!DecisionsHere || State != 2 || IsStunned || ShownSpeed < SmashSpeed || roarPending) return false;
+            if (!DecisionsHere || State != Chase || IsStunned || ShownSpeed < SmashSpeed || roarPending) return false;
             // Même porte enfoncée à l'instant : rien de plus à faire.
             if (door == smashedDoor && Time.time < nextSmash) return true;
             AnimatedObjectTrigger trigger;
@@ -684,15 +684,15 @@ namespace DaltaNex
 
         protected override void OnSurvivingHit(PlayerControllerB attacker)
         {
-            // Only reacts on the instance making decisions, while in state 10.
-            if (!DecisionsHere || State != 10 || !attacker) return;
+            // Only reacts on the instance making decisions, while in Capture.
+            if (!DecisionsHere || State != Capture || !attacker) return;
             PlayerControllerB captive = Captive;
             // The attacker must be a living, controlled player other than the one being held.
             if (!captive || attacker == captive || !attacker.isPlayerControlled || attacker.isPlayerDead) return;
             if (Plugin.ProfileAI) Plugin.Log.LogInfo($"Huggy #{NetworkObjectId} saisie liberee par={attacker.actualClientId} victime={captive.actualClientId} apres={StateAge:F2}s");
             SetEnemyStunned(true, HitStun, attacker);
             // State is checked again after the stun call before the captive is released.
-            if (State == 10) ReleaseCaptive();
+            if (State == Capture) ReleaseCaptive();
             // La poursuite reprend après l'étourdissement ; le coup le fait reculer à l'opposé de l'attaquant.
             resumeUntil = Time.time + HitStun + 3f;
             Vector3 away = Vector3.ProjectOnPlane(transform.position - attacker.transform.position, Vector3.up);
@@ -718,27 +718,27 @@ namespace DaltaNex
 
         protected override void ApplyPose(int value, bool initial)
         {
-            // Sitting for 4; standing for 5, 10 and 6; crouching for 1; forward for 0–2; running
-            // only for 2.
-            Bool("Sitting", value == 4);
-            Bool("Standing", value == 5 || value == 10 || value == 6);
-            Bool("Crouching", value == 1);
-            Bool("Forward", value == 0 || value == 1 || value == 2);
-            Bool("Running", value == 2);
+            // Sitting for Rest; standing for Attack, Capture and Dead; crouching for Observe; forward
+            // for Search, Observe and Chase; running only for Chase.
+            Bool("Sitting", value == Rest);
+            Bool("Standing", value == Attack || value == Capture || value == Dead);
+            Bool("Crouching", value == Observe);
+            Bool("Forward", value == Search || value == Observe || value == Chase);
+            Bool("Running", value == Chase);
             // The capture pose crossfades straight into the resolved state in 0.1 s unless
             // PlayInitialCapturePose handles the initial case. It clears the Charge and Jumpscare
             // triggers so queued ones do not fire afterwards. Without a resolved state, it falls
             // back to the Jumpscare trigger.
-            if (value == 10) { if (!initial || !PlayInitialCapturePose()) { if (HasCaptureState) { if (HasTrigger("Charge")) creatureAnimator.ResetTrigger("Charge"); creatureAnimator.CrossFadeInFixedTime(CaptureAnimationState, 0.1f, 0); if (HasTrigger("Jumpscare")) creatureAnimator.ResetTrigger("Jumpscare"); } else Trigger("Jumpscare"); } }
+            if (value == Capture) { if (!initial || !PlayInitialCapturePose()) { if (HasCaptureState) { if (HasTrigger("Charge")) creatureAnimator.ResetTrigger("Charge"); creatureAnimator.CrossFadeInFixedTime(CaptureAnimationState, 0.1f, 0); if (HasTrigger("Jumpscare")) creatureAnimator.ResetTrigger("Jumpscare"); } else Trigger("Jumpscare"); } }
             // An initial pose sets the animator only, with no sounds and no roar.
             if (initial) return;
             // Charge : rugissement au départ, sauf juste après une attaque ou avant la fin du délai entre deux cris.
-            if (value == 2)
+            if (value == Chase)
             {
                 // No roar when returning from a swipe or while the 30 s cooldown runs. A new charge
                 // (not the return from a swipe) starts its run timer anew.
-                loudChase = PreviousState != 5 && Time.time >= nextRoar;
-                if (PreviousState != 5) runSince = -1f;
+                loudChase = PreviousState != Attack && Time.time >= nextRoar;
+                if (PreviousState != Attack) runSince = -1f;
                 if (loudChase)
                 {
                     // The cooldown starts now, with the old value kept in case the roar is
@@ -751,12 +751,12 @@ namespace DaltaNex
                 }
             }
             else if (roarPending) { roarPending = false; nextRoar = roarCooldownBackup; }
-            if (value == 4) Sound("HuggySitDown");
-            else if (PreviousState == 4 && value != 6) Sound("HuggySitUp");
+            if (value == Rest) Sound("HuggySitDown");
+            else if (PreviousState == Rest && value != Dead) Sound("HuggySitUp");
             // Plays only on entering the crouch, not on repeated calls while crouched.
-            if (value == 1 && PreviousState != 1) Sound("HuggyCrouch1");
-            if (value == 5) { Trigger(PoseVariant == 1 ? "AttackingMirror" : "Attacking"); Sound("HuggyAttack1"); Sound("HuggyAttackVoice1"); }
-            if (value == 10) Sound("Huggie_Jumpscare");
+            if (value == Observe && PreviousState != Observe) Sound("HuggyCrouch1");
+            if (value == Attack) { Trigger(PoseVariant == 1 ? "AttackingMirror" : "Attacking"); Sound("HuggyAttack1"); Sound("HuggyAttackVoice1"); }
+            if (value == Capture) Sound("Huggie_Jumpscare");
         }
 
         // Le clip de cri joue-t-il ?
@@ -830,7 +830,7 @@ namespace DaltaNex
         }
 
         // Son de pas : le Stomp1, sauf en traque quand Traque.PasSilencieux est actif.
-        internal override void Footstep() { if (State == 1 && StalkSilentSteps) return; Sound("HuggyStomp1"); }
+        internal override void Footstep() { if (State == Observe && StalkSilentSteps) return; Sound("HuggyStomp1"); }
 
         protected override void LoadTuning()
         {
@@ -879,7 +879,7 @@ namespace DaltaNex
         }
 
         // Plafond de vitesse selon l'état : accroupi en traque, marche en patrouille, course sinon.
-        protected override float SpeedCap { get { return State == 1 ? HuggyCrouchStride * HuggyCrouchMaxCadence : (State == 0 ? HuggyWalkStride * HuggyWalkMaxCadence : HuggyRunStride * HuggyRunMaxCadence); } }
+        protected override float SpeedCap { get { return State == Observe ? HuggyCrouchStride * HuggyCrouchMaxCadence : (State == Search ? HuggyWalkStride * HuggyWalkMaxCadence : HuggyRunStride * HuggyRunMaxCadence); } }
         /// <summary>
         /// Always true for this creature; its effect is decided by the base class.
         /// </summary>
@@ -900,7 +900,7 @@ namespace DaltaNex
             LearnClipState(clip);
             int hash;
             // En charge sans cri, il passe directement au clip de course dès qu'il va assez vite.
-            if (State == 2 && !roarPending && !Roaring() && ShownSpeed > 1.2f && !creatureAnimator.IsInTransition(0)
+            if (State == Chase && !roarPending && !Roaring() && ShownSpeed > 1.2f && !creatureAnimator.IsInTransition(0)
                 && (clip == "CrouchWalkHuggy" || clip == "CrouchIdleHuggy" || clip == "WalkHuggy" || clip == "IdleHuggy" || clip == "SitIdleHuggy")
                 && ResolveState("ChargeHuggy", out hash, "ChargeHuggy", "Charge", "Run", "Running", "Chase", "Charging"))
             {
@@ -908,13 +908,13 @@ namespace DaltaNex
                 if (Plugin.ProfileAI) Plugin.Log.LogInfo($"Huggy #{NetworkObjectId} course sans cri : {clip} -> ChargeHuggy a {ShownSpeed:F1} m/s (server={IsServer})");
             }
             // En traque, il quitte le clip de course pour la marche accroupie.
-            if (State == 1 && clip == "ChargeHuggy" && !creatureAnimator.IsInTransition(0) && ResolveState("CrouchWalkHuggy", out hash, "CrouchWalkHuggy", "CrouchWalk", "Crouch Walk", "Crouch_Walk", "Crouching", "Crouch", "CrouchWalking"))
+            if (State == Observe && clip == "ChargeHuggy" && !creatureAnimator.IsInTransition(0) && ResolveState("CrouchWalkHuggy", out hash, "CrouchWalkHuggy", "CrouchWalk", "Crouch Walk", "Crouch_Walk", "Crouching", "Crouch", "CrouchWalking"))
             {
                 creatureAnimator.CrossFadeInFixedTime(hash, 0.35f, 0);
                 if (Plugin.ProfileAI) Plugin.Log.LogInfo($"Huggy #{NetworkObjectId} pose accroupie : ChargeHuggy -> CrouchWalkHuggy a {ShownSpeed:F1} m/s (server={IsServer})");
             }
             // Saisie : le clip est ralenti pour durer jusqu'au coup, sans descendre sous 0,4.
-            if (State == 10 && clip == "JumpscareHuggy")
+            if (State == Capture && clip == "JumpscareHuggy")
             {
                 AnimatorClipInfo[] clipInfo = creatureAnimator.GetCurrentAnimatorClipInfo(0);
                 float clipLength = clipInfo.Length > 0 && clipInfo[0].clip ? clipInfo[0].clip.length : 1f;
@@ -929,13 +929,13 @@ namespace DaltaNex
             else if (clip == "CrouchWalkHuggy") { stride = HuggyCrouchStride; minCadence = HuggyCrouchMinCadence; maxCadence = HuggyCrouchMaxCadence; }
             else if (clip == "WalkHuggy") { stride = HuggyWalkStride; minCadence = HuggyWalkMinCadence; maxCadence = HuggyWalkMaxCadence; }
             else { stride = 0f; minCadence = maxCadence = 1f; }
-            // Stride scaling needs a moving clip, a live creature, more than 0.3 m/s and state 0,
-            // 1 or 2.
-            bool scale = stride > 0f && !isEnemyDead && ShownSpeed > 0.3f && (State == 0 || State == 1 || State == 2);
+            // Stride scaling needs a moving clip, a live creature, more than 0.3 m/s and Search,
+            // Observe or Chase.
+            bool scale = stride > 0f && !isEnemyDead && ShownSpeed > 0.3f && (State == Search || State == Observe || State == Chase);
             // Arrêté accroupi en traque, sans déplacement en cours : l'Animator est figé.
-            bool moves = base.IsServer && agent && agent.enabled && agent.isOnNavMesh && !agent.isStopped && (agent.hasPath || agent.pathPending);
+            bool moves = IsServer && agent && agent.enabled && agent.isOnNavMesh && !agent.isStopped && (agent.hasPath || agent.pathPending);
             // A stalker standing still in the crouch walk has its animator frozen at speed 0.
-            if (!scale && !moves && !isEnemyDead && State == 1 && clip == "CrouchWalkHuggy") { if (creatureAnimator.speed != 0f) creatureAnimator.speed = 0f; return; }
+            if (!scale && !moves && !isEnemyDead && State == Observe && clip == "CrouchWalkHuggy") { if (creatureAnimator.speed != 0f) creatureAnimator.speed = 0f; return; }
             // Passes the maximum cadence before the minimum.
             FollowStride(scale ? stride : 1f, scale, maxCadence, minCadence);
         }
