@@ -29,10 +29,10 @@ namespace DaltaNex
             held = victim;
             // The hold is capped at 5.5 s and the effect sent lasts 0.5 s longer, so HugDuration 8
             // gives a 5.5 s hold and a 6 s local effect. The divisor is floored at 1.
-            holdEnd = now + Mathf.Min(brain.HugDuration, 5.5f);
+            holdEnd = now + Mathf.Min(brain.HugDuration, RuinedBrain.MaxEffectSeconds);
             nextTick = now + 1f;
             brain.SendFx(victim, PlayerEffects.Hug,
-                         Mathf.Min(brain.HugDuration, 5.5f) + 0.5f,
+                         Mathf.Min(brain.HugDuration, RuinedBrain.MaxEffectSeconds) + 0.5f,
                          Mathf.Max(1f, brain.HugDivisor), 0f);
             if (Plugin.ProfileAI)
                 brain.LogAbility("calin cible=" + victim.actualClientId +
@@ -54,9 +54,9 @@ namespace DaltaNex
                 Release(brain, "duree", true);
                 return true;
             }
-            // In state 5 the hold and its timer keep running, but no damage or steering happens
-            // this frame.
-            if (brain.CurState == 5) return false;
+            // In the attack state the hold and its timer keep running, but no damage or steering
+            // happens this frame.
+            if (brain.CurState == RuinedBrain.StAttack) return false;
 
             if (now >= nextTick)
             {
@@ -136,9 +136,9 @@ namespace DaltaNex
             float now = Time.time;
             PlayerControllerB nearest = brain.Seen;
             int s = brain.CurState;
-            // Acts only in states 1 and 2, checks at most every 0.5 s, and always returns false.
+            // Acts only in observe and chase, checks at most every 0.5 s, and always returns false.
             if (nearest == null || now < nextBreath || now < nextCheck ||
-                (s != 1 && s != 2)) return false;
+                (s != RuinedBrain.StObserve && s != RuinedBrain.StChase)) return false;
             nextCheck = now + 0.5f;
             // The range is measured horizontally. The reach test gets 0.5 m of slack beyond it.
             if (Flat(brain.transform.position, nearest.transform.position) > brain.CatnapRange ||
@@ -150,7 +150,7 @@ namespace DaltaNex
             last = nearest;
             brain.Say(brain.CatnapSound);
             brain.SendFx(nearest, PlayerEffects.Drowsy,
-                         Mathf.Min(brain.CatnapDuration, 5.5f), 1f, brain.CatnapDrunk);
+                         Mathf.Min(brain.CatnapDuration, RuinedBrain.MaxEffectSeconds), 1f, brain.CatnapDrunk);
             if (Plugin.ProfileAI)
                 brain.LogAbility("souffle cible=" + nearest.actualClientId +
                                  " duree=" + brain.CatnapDuration.ToString("F1"));
@@ -197,11 +197,11 @@ namespace DaltaNex
 
         internal override bool OnHit(RuinedBrain brain, PlayerControllerB attacker)
         {
-            // Retaliation needs a live attacker, more than 1 HP and a targetable player. In state
-            // 5 it still returns true but does not engage.
+            // Retaliation needs a live attacker, more than 1 HP and a targetable player. In the
+            // attack state it still returns true but does not engage.
             if (attacker && brain.EnemyHp > 1 && brain.Targetable(attacker))
             {
-                if (brain.CurState != 5)
+                if (brain.CurState != RuinedBrain.StAttack)
                 {
                     brain.Engage(attacker);
                     if (Plugin.ProfileAI)

@@ -248,9 +248,9 @@ namespace DaltaNex
 
         // Le regard est une valeur répliquée : le serveur publie l'index du joueur vu (ou -1),
         // les clients le rejouent dans LateUpdate avec la position live de sa caméra.
-        GameNetcodeStuff.PlayerControllerB gazePlayer;
+        PlayerControllerB gazePlayer;
 
-        void PublishGaze(GameNetcodeStuff.PlayerControllerB seen)
+        void PublishGaze(PlayerControllerB seen)
         {
             int value = NoGaze;
             // Only observe, chase and attack publish a target. Any other state publishes -1 and
@@ -276,8 +276,8 @@ namespace DaltaNex
         {
             if (gaze == null) return;
             PlayerControllerB watched = null;
-            // State 6 is the one ApplyPose plays as death; the head stops following there.
-            if (GazeEnabled && !isEnemyDead && State != 6)
+            // Dead is the state ApplyPose plays as death; the head stops following there.
+            if (GazeEnabled && !isEnemyDead && State != Dead)
             {
                 StartOfRound all = StartOfRound.Instance;
                 int target = gazeTarget.Value;
@@ -303,7 +303,7 @@ namespace DaltaNex
             // of the object.
             if (bitePoseBones == null)
             {
-                var list = new System.Collections.Generic.List<BoneNudge>();
+                var list = new List<BoneNudge>();
                 // Le parent de l'os du regard reçoit une part de la bascule, les os de gueule le plein poids.
                 if (gaze.Bone.parent && gaze.Bone.parent != transform)
                     list.Add(new BoneNudge(gaze.Bone.parent, 0.35f, false));
@@ -376,7 +376,7 @@ namespace DaltaNex
             head = jaw = 0f;
             if (biteStartedAt < 0f) return;
             float elapsed = Time.time - biteStartedAt;
-            if (!BiteMotion || isEnemyDead || State == 6 || elapsed > BiteEnd) { biteStartedAt = -1f; return; }
+            if (!BiteMotion || isEnemyDead || State == Dead || elapsed > BiteEnd) { biteStartedAt = -1f; return; }
             if (elapsed < BiteArm)
             {
                 float k = Ease(elapsed / BiteArm);
@@ -481,8 +481,8 @@ namespace DaltaNex
             PublishEyes();
             if (ability.Think(this)) return;
             // Leaves for good only after three successful retreats, unseen by every player for 6
-            // s, while searching or in the flee state (3), and only if the type can be destroyed.
-            if (retreats >= 3 && HiddenFromAll(6f) && (State == StSearch || State == 3) && enemyType.canBeDestroyed)
+            // s, while searching or in the flee state (Retreat), and only if the type can be destroyed.
+            if (retreats >= 3 && HiddenFromAll(6f) && (State == StSearch || State == Retreat) && enemyType.canBeDestroyed)
             {
                 Plugin.Log.LogInfo($"{enemyType.enemyName} #{NetworkObjectId} s'en va : {retreats} fuites, hors de vue de tous depuis 6 s");
                 KillEnemyOnOwnerClient(true);
@@ -568,7 +568,7 @@ namespace DaltaNex
                 case StAttack:
                     if (!ContinueAttack()) AfterBite();
                     return;
-                case 3:
+                case Retreat:
                     // The flee state ends after FleeTime, within 2 m of the escape point (squared
                     // 4), or when stalled.
                     if (StateAge > FleeTime || (transform.position - escape).sqrMagnitude < 4f || RouteStalled)
@@ -644,7 +644,7 @@ namespace DaltaNex
             retreats++;
             if (retreats == 3) ResetWatched();
             cornered = 0;
-            SetState(3);
+            SetState(Retreat);
         }
 
         protected override float EffectiveHearingThreshold
@@ -710,7 +710,7 @@ namespace DaltaNex
                 Flee();
                 return;
             }
-            if (State == StAttack || State == 3 || !agent.enabled || !agent.isOnNavMesh) return;
+            if (State == StAttack || State == Retreat || !agent.enabled || !agent.isOnNavMesh) return;
             if (enemyHP <= FleeHp()) { Flee(); return; }
             // A hit while searching or watching goes straight to the chase, skipping the approach.
             if ((State == StSearch || State == StObserve) && CanTarget(SeenPlayer))
@@ -784,8 +784,8 @@ namespace DaltaNex
             PresenceSound = Plugin.Gameplay<string>("Grognement.Son", PresenceSound);
             LoadHearing("Critters", 0.2f, ApproachSpeed);
             CatnapHearingFactor = Plugin.Gameplay<float>("Critters", "Ouie.FacteurCatnap", CatnapHearingFactor);
-            LoadTuningC1();
-            LoadTuningC2();
+            LoadAbilityTuning();
+            LoadEffectAbilityTuning();
             LoadTuningEffects();
         }
 
@@ -808,7 +808,7 @@ namespace DaltaNex
 
         protected override void OnSpeedMeasured()
         {
-            bool moving = !isEnemyDead && (State == StSearch || State == StChase || State == 3);
+            bool moving = !isEnemyDead && (State == StSearch || State == StChase || State == Retreat);
             FollowStride(StrideSpeed, moving, critterMaxCadence, critterMinCadence);
         }
 
@@ -867,7 +867,7 @@ namespace DaltaNex
         {
             switch (name)
             {
-                case "CritterFootstep1": route = new SoundRoute(null, ReferenceStride, 0f, 0f); return true;
+                case "CritterFootstep1": route = new SoundRoute(null, 0.7f, 0f, 0f); return true;
                 case "CritterBite1": route = new SoundRoute("BiteSFX", 1f, 0.9f, 1f); return true;
                 case "CritterInjured1": route = new SoundRoute("InjuredSFX", 1f, 0.9f, 1f); return true;
                 case "SmilingCritterDeath1": route = new SoundRoute("CreepySFX", 1.5f, 0f, 0f); return true;
@@ -920,8 +920,8 @@ namespace DaltaNex
         protected override void ApplyPose(int value, bool initial)
         {
             PoseEffects(value, initial);
-            Bool("Idling", value == StObserve || value == 4 || value == StAttack);
-            Bool("Forward", value == StSearch || value == StChase || value == 3);
+            Bool("Idling", value == StObserve || value == Rest || value == StAttack);
+            Bool("Forward", value == StSearch || value == StChase || value == Retreat);
             // Only a live entry into attack plays the bite, so a late-joining client does not
             // replay an old one.
             if (!initial && value == StAttack)
@@ -929,7 +929,7 @@ namespace DaltaNex
                 Sound("CritterBite1");
                 biteStartedAt = Time.time;
             }
-            if (value == 6)
+            if (value == Dead)
             {
                 // A two-layer animator switches its weight to layer 1 before the death trigger.
                 if (creatureAnimator.layerCount == 2) { creatureAnimator.SetLayerWeight(0, 0f); creatureAnimator.SetLayerWeight(1, 1f); }
@@ -990,7 +990,7 @@ namespace DaltaNex
             StrafeTick();
         }
 
-        void LoadTuningC1()
+        void LoadAbilityTuning()
         {
             BubbaSound = Plugin.Gameplay<string>("Bubba", "Son", BubbaSound);
             BubbaRadius = Plugin.Gameplay<float>("Bubba", "Rayon", BubbaRadius);
@@ -1137,7 +1137,7 @@ namespace DaltaNex
             return true;
         }
 
-        void LoadTuningC2()
+        void LoadEffectAbilityTuning()
         {
             HugDuration = Capped("Bobby.CalinDuree", Plugin.Gameplay<float>("Bobby", "CalinDuree", HugDuration));
             HugDivisor = Plugin.Gameplay<float>("Bobby", "CalinRalentissement", HugDivisor);
