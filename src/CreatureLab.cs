@@ -78,7 +78,7 @@ namespace DaltaNex
             Vector3 toward = player.transform.position - hit.position;
             // Yaw in degrees that faces the host. Example: host straight along +x gives atan2(1,
             // 0), 90 degrees.
-            float facing = Mathf.Atan2(toward.x, toward.z) * 57.2957795f;
+            float facing = Mathf.Atan2(toward.x, toward.z) * Mathf.Rad2Deg;
             NetworkObjectReference reference = RoundManager.Instance.SpawnEnemyGameObject(hit.position, facing, -1, enemy);
             NetworkObject networkObject;
             // Only creatures whose reference resolves are tracked for status and clear.

@@ -460,7 +460,7 @@ public sealed class DelightBrain : CreatureBrain
         if (Plugin.ProfileAI)
             Plugin.Log.LogInfo($"Miss Delight #{NetworkObjectId} recul {RecoilDistance:F2} m en {RecoilDuration:F2} s trigger={(flinched ? flinchKey : "aucun")}");
     }
-    const int attackState = 5, gazeState = 4, killState = 6, chaseState = 2, patrolState = 0, doorState = 8;
+    const int attackState = Attack, gazeState = Rest, killState = Dead, chaseState = Chase, patrolState = Search, doorState = Door;
 
     void StepRecoil()
     {

@@ -45,15 +45,15 @@ namespace DaltaNex
             Transform best = null;
             for (int i = 0; i < bones.Length; i++)
             {
-                string low = bones[i].name;
+                string boneName = bones[i].name;
                 // Case-insensitive substring matches. Any excluded fragment rejects the bone, the
                 // shortest name wins, and on a tie the first found stays.
-                if (low.IndexOf("head", System.StringComparison.OrdinalIgnoreCase) < 0) continue;
+                if (boneName.IndexOf("head", System.StringComparison.OrdinalIgnoreCase) < 0) continue;
                 bool excluded = false;
                 for (int k = 0; k < NotHead.Length && !excluded; k++)
-                    excluded = low.IndexOf(NotHead[k], System.StringComparison.OrdinalIgnoreCase) >= 0;
+                    excluded = boneName.IndexOf(NotHead[k], System.StringComparison.OrdinalIgnoreCase) >= 0;
                 if (excluded) continue;
-                if (!best || low.Length < best.name.Length) best = bones[i];
+                if (!best || boneName.Length < best.name.Length) best = bones[i];
             }
             how = best ? "repli sur « " + best.name + " »" : "aucun os";
             return best;

@@ -152,8 +152,7 @@ namespace DaltaNex
             effect.Player = local;
             effect.Start = Time.time;
             effect.End = Time.time + duration;
-            effect.Divisor = kind == Hug ? Mathf.Clamp(strength, 1f, MaxDivisor) :
-                             Mathf.Clamp(strength, 1f, MaxDivisor);
+            effect.Divisor = Mathf.Clamp(strength, 1f, MaxDivisor);
             effect.Drunk = kind == Drowsy ? Mathf.Clamp(strength2, 0f, MaxDrunk) : 0f;
             // Drowsy fades in and out over 1 s. Hug reaches full strength in 0.15 s and stops
             // without a fade.
@@ -203,16 +202,16 @@ namespace DaltaNex
                 }
                 // The weight is the smaller of fade-in and fade-out, from 0 to 1. A 3 s Drowsy at
                 // 0.5 s in gives min(0.5, 1) = 0.5.
-                float environment = effect.FadeIn > 0f
+                float weight = effect.FadeIn > 0f
                     ? Mathf.Clamp01((now - effect.Start) / effect.FadeIn) : 1f;
-                environment = Mathf.Min(environment, effect.FadeOut > 0f
+                weight = Mathf.Min(weight, effect.FadeOut > 0f
                     ? Mathf.Clamp01((effect.End - now) / effect.FadeOut) : 1f);
 
                 // Calin : le ralentissement monte progressivement jusqu'au diviseur.
                 if (effect.Kind == Hug)
                 {
                     // For example, divisor 2 at weight 0.5 gives 1.5.
-                    float current = 1f + (effect.Divisor - 1f) * environment;
+                    float current = 1f + (effect.Divisor - 1f) * weight;
                     if (!effect.Counted)
                     {
                         // The hindered counter is raised once per effect and lowered once in
@@ -236,7 +235,7 @@ namespace DaltaNex
                     local.increasingDrunknessThisFrame = true;
                     // The stronger source wins. Drunk values are not summed.
                     local.drunknessInertia = Mathf.Max(local.drunknessInertia,
-                                                       effect.Drunk * environment);
+                                                       effect.Drunk * weight);
                 }
             }
         }
