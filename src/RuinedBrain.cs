@@ -33,10 +33,10 @@ namespace DaltaNex
         internal static readonly List<RuinedBrain> All = new List<RuinedBrain>(16);
         string critterProfile = string.Empty;
 
-        internal const int StSearch = 0;
-        internal const int StObserve = 1;
-        internal const int StChase = 2;
-        internal const int StAttack = 5;
+        internal const int StSearch = Search;
+        internal const int StObserve = Observe;
+        internal const int StChase = Chase;
+        internal const int StAttack = Attack;
         internal const float MaxEffectSeconds = 5.5f;
         const int NoGaze = -1;
 
@@ -481,7 +481,8 @@ namespace DaltaNex
             PublishEyes();
             if (ability.Think(this)) return;
             // Leaves for good only after three successful retreats, unseen by every player for 6
-            // s, while searching or in the flee state (Retreat), and only if the type can be destroyed.
+            // s, while searching or in the flee state (Retreat), and only if the type can be
+            // destroyed.
             if (retreats >= 3 && HiddenFromAll(6f) && (State == StSearch || State == Retreat) && enemyType.canBeDestroyed)
             {
                 Plugin.Log.LogInfo($"{enemyType.enemyName} #{NetworkObjectId} s'en va : {retreats} fuites, hors de vue de tous depuis 6 s");
